@@ -1,0 +1,7 @@
+namespace Quest.QP5
+{
+    public enum ProductExtensions
+    {
+        Toad = 1
+    }
+}

@@ -1,0 +1,7 @@
+namespace Quest.QP5
+{
+    public enum SqlCompareFlag
+    {
+        IgnoreComments = 1
+    }
+}

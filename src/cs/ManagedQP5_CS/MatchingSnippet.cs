@@ -1,0 +1,109 @@
+#pragma warning disable 1591
+
+namespace Quest.QP5
+{
+    using System;
+    using System.Collections.Generic;
+
+    public class SqlMatchingSnippetList : System.Collections.Generic.IEnumerable<Snippet>, System.Collections.Generic.IEnumerator<Snippet>
+    {
+        private Chunk m_parentChunk; // Not by design, but it doesn't hurt.
+        private Snippet m_firstSnippet;
+        private Snippet m_currentSnippet; // null until Reset() or MoveNext() is called
+
+        internal SqlMatchingSnippetList(Snippet first_snippet)
+        {
+            m_firstSnippet = first_snippet;
+            m_currentSnippet = null;
+        }
+
+        #region IEnumerable methods
+
+        public virtual System.Collections.IEnumerator GetEnumeratorBase()
+        {
+            return GetEnumerator();
+        }
+
+        #endregion
+
+        #region IEnumerator methods
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumeratorBase();
+        }
+
+        public virtual System.Collections.Generic.IEnumerator<Snippet> GetEnumerator()
+        {
+            return this;
+        }
+
+        object System.Collections.IEnumerator.Current
+        {
+            get { return this.Current; }
+        }
+
+        public virtual Snippet Current
+        {
+            get { return m_currentSnippet; }
+        }
+
+        public virtual void Reset()
+        {
+            m_currentSnippet = m_firstSnippet;
+        }
+
+        public virtual unsafe bool MoveNext()
+        {
+            Snippet currentSnippet = m_currentSnippet;
+            if (currentSnippet == null)
+            {
+                // This is the first time in this iterator that this method has been called.
+                m_currentSnippet = m_firstSnippet; // possibly null
+                return m_currentSnippet != null;
+            }
+
+            // This isn't the first time in this iterator that MoveNext() has been called.
+            const int def_and_num = 5797;
+
+            int next_handle = QP5Module.QP5Proc16(def_and_num, (void*)currentSnippet.Handle, 0, 0);
+            if (next_handle != 0)
+            {
+                m_currentSnippet = new Snippet(next_handle);
+                return true;
+            }
+
+            return false; // The iteration has ended; no more snippets to go.
+        }
+
+        #endregion IEnumerator methods
+
+        private void ClearReferences()
+        {
+            m_parentChunk = null;
+            m_firstSnippet = null;
+            m_currentSnippet = null;
+
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                m_parentChunk = null;
+                m_firstSnippet = null;
+                m_currentSnippet = null;
+            }
+        }
+
+        #region IDisposable methods
+
+        public void Dispose()
+        {
+            Dispose(true);
+            System.GC.SuppressFinalize(this);
+        }
+
+        #endregion IDisposable methods
+    }
+}

@@ -50,7 +50,7 @@ namespace Quest.QP5
 		{
 			int formatter = Module1.QP5Proc16(5051, 0, 0, 0);
 			IntPtr intPtr = Marshal.StringToHGlobalUni(filename);
-			Module1.QP5Proc16(5052, formatter, unchecked((int)intPtr.ToPointer()), 0);
+			Module1.QP5Proc16(5052, formatter, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		unsafe public string ChunkTerminator
@@ -74,7 +74,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5104, handle, unchecked((int)intPtr.ToPointer()), 0);
+				Module1.QP5Proc16(5104, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -181,7 +181,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5106, handle, unchecked((int)intPtr.ToPointer()), 0);
+				Module1.QP5Proc16(5106, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -206,7 +206,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5110, handle, unchecked((int)intPtr.ToPointer()), 0);
+				Module1.QP5Proc16(5110, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -231,7 +231,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5158, handle, unchecked((int)intPtr.ToPointer()), 0);
+				Module1.QP5Proc16(5158, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -256,7 +256,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5159, handle, unchecked((int)intPtr.ToPointer()), 0);
+				Module1.QP5Proc16(5159, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -281,7 +281,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5168, handle, unchecked((int)intPtr.ToPointer()), 0);
+				Module1.QP5Proc16(5168, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -377,7 +377,7 @@ namespace Quest.QP5
 		{
 			string fullName = file.FullName;
 			IntPtr intPtr = Marshal.StringToHGlobalUni(fullName);
-			int num = Module1.QP5Proc16(5119, unchecked((int)this.m_handle), unchecked((int)intPtr.ToPointer()), 0);
+			int num = Module1.QP5Proc16(5119, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			Quest.QP5.ChunkList result;
 			if (num == 0)
@@ -394,7 +394,7 @@ namespace Quest.QP5
 		unsafe public Quest.QP5.ChunkList Chunks(string text, Quest.QP5.ParseInfoVersion piVersion, Quest.QP5.ParseInfoFlag piFlags)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), unchecked((int)intPtr.ToPointer()), 0);
+			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			Quest.QP5.ChunkList result;
 			if (num == 0)
@@ -413,7 +413,7 @@ namespace Quest.QP5
 		unsafe public Quest.QP5.ChunkList Chunks(string text, Quest.QP5.ParseInfoVersion piVersion)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), unchecked((int)intPtr.ToPointer()), 0);
+			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			Quest.QP5.ChunkList result;
 			if (num == 0)
@@ -431,7 +431,7 @@ namespace Quest.QP5
 		unsafe public Quest.QP5.ChunkList Chunks(string text)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), unchecked((int)intPtr.ToPointer()), 0);
+			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			Quest.QP5.ChunkList result;
 			if (num == 0)
@@ -475,7 +475,7 @@ namespace Quest.QP5
 		unsafe public static void RuntimeCheck(string logfile_path, [MarshalAs(UnmanagedType.U1)] bool on_off)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(logfile_path);
-			Module1.QP5Proc16(5021, 0, unchecked((int)intPtr.ToPointer()), (!on_off) ? 0 : 1);
+			Module1.QP5Proc16(5021, 0, intPtr.ToPointer(), (!on_off) ? 0 : 1);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		unsafe public static string RuntimeProbe()
@@ -500,7 +500,7 @@ namespace Quest.QP5
 		unsafe public static void Trace(string logfile_path, [MarshalAs(UnmanagedType.U1)] bool on_off)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(logfile_path);
-			Module1.QP5Proc16(5008, 0, unchecked((int)intPtr.ToPointer()), (!on_off) ? 0 : 1);
+			Module1.QP5Proc16(5008, 0, intPtr.ToPointer(), (!on_off) ? 0 : 1);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		public static void TruncateTracefile()
@@ -509,7 +509,7 @@ namespace Quest.QP5
 		unsafe public static void TraceMark(string mark)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(mark);
-			Module1.QP5Proc16(5009, 0, unchecked((int)intPtr.ToPointer()), 0);
+			Module1.QP5Proc16(5009, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		unsafe public static int Time
@@ -565,7 +565,7 @@ namespace Quest.QP5
 		unsafe public static int GetChunkTypeIdByString(string s)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(s);
-			int result = Module1.QP5Proc16(5065, 0, unchecked((int)intPtr.ToPointer()), 0);
+			int result = Module1.QP5Proc16(5065, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			return result;
 		}
@@ -602,7 +602,7 @@ namespace Quest.QP5
 		unsafe public static Quest.QP5.Language GetLanguageIdByString(string s)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(s);
-			int num = Module1.QP5Proc16(5023, 0, unchecked((int)intPtr.ToPointer()), 0);
+			int num = Module1.QP5Proc16(5023, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			return (QP5.Language)num;
 		}
@@ -624,7 +624,7 @@ namespace Quest.QP5
 		unsafe public string BuildSqlFromXml(string xml_snippet)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(xml_snippet);
-			int num = Module1.QP5Proc16(5124, unchecked((int)this.m_handle), unchecked((int)intPtr.ToPointer()), 0);
+			int num = Module1.QP5Proc16(5124, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			string result;
 			if (num == -1)
@@ -641,7 +641,7 @@ namespace Quest.QP5
 		unsafe public string TagSql(string SQL_text, Quest.QP5.SqlTaggingStyle setting)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(SQL_text);
-			int num = Module1.QP5Proc16(5524, unchecked((int)this.m_handle), unchecked((int)intPtr.ToPointer()), unchecked((int)setting));
+			int num = Module1.QP5Proc16(5524, unchecked((int)this.m_handle), intPtr.ToPointer(), unchecked((int)setting));
 			Marshal.FreeHGlobal(intPtr);
 			string result;
 			if (num == -1)
@@ -662,7 +662,7 @@ namespace Quest.QP5
 		unsafe public static Quest.QP5.Formatter FormatterExperimental(int message, string param1, int param2)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(param1);
-			int num = Module1.QP5Proc16(message, 0, unchecked((int)intPtr.ToPointer()), param2);
+			int num = Module1.QP5Proc16(message, 0, intPtr.ToPointer(), param2);
 			Marshal.FreeHGlobal(intPtr);
 			return new QP5.Formatter(num);
 		}
@@ -673,7 +673,7 @@ namespace Quest.QP5
 		unsafe public static void SetSystemMessageCallback(QP5.SystemMessageCallbackDelegate callback)
 		{
 			IntPtr functionPointerForDelegate = Marshal.GetFunctionPointerForDelegate(callback);
-			Module1.QP5Proc16(5046, 0, unchecked((int)functionPointerForDelegate.ToPointer()), 3);
+			Module1.QP5Proc16(5046, 0, functionPointerForDelegate.ToPointer(), 3);
 			QP5.Shell.m_systemMessageCallback = callback;
 		}
 		unsafe public static void ResetSystemMessageCallback()
@@ -687,7 +687,7 @@ namespace Quest.QP5
 		unsafe public static int GetParseInfoFlagsUsedWithXPathExpr(string XPath_expr)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(XPath_expr);
-			int result = Module1.QP5Proc16(5360, 0, unchecked((int)intPtr.ToPointer()), 0);
+			int result = Module1.QP5Proc16(5360, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			return result;
 		}
@@ -932,6 +932,9 @@ namespace Quest.QP5
 		unsafe internal Snippet(QP5S_SNIPPET* handle)
 		{
 			this.m_handle = handle;
+		}
+		unsafe internal Snippet(int handle) : this((QP5S_SNIPPET*)handle)
+		{
 		}
 		private unsafe QP5S_SNIPPET* m_handle;
 	}

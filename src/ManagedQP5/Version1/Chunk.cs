@@ -350,7 +350,7 @@ namespace Quest.QP5
             void * h = (void *)this.m_handle;
             IntPtr t = Marshal.StringToHGlobalUni(text);
             ushort * p = (ushort *)t.ToPointer();
-            int res = QP5_Chunk.QP5Proc16(CK_COMPARESWITHSQLTEXT, h, (int)p, (int)flags);
+            int res = QP5_Chunk.QP5Proc16(CK_COMPARESWITHSQLTEXT, h, p, (int)flags);
             Marshal.FreeHGlobal(t);
             return (res != 0);
         } // ComparesWithSql(string)
@@ -635,7 +635,7 @@ namespace Quest.QP5
             void * h = (void *)this.m_handle;
             IntPtr t = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(text);
             ushort * regexpPattern = (ushort *)t.ToPointer();
-            p = QP5_Chunk.QP5Proc16(CK_SQLREGEXPMATCH, h, (int)regexpPattern, (int)flags);
+            p = QP5_Chunk.QP5Proc16(CK_SQLREGEXPMATCH, h, regexpPattern, (int)flags);
             Marshal.FreeHGlobal(t);
 
             // Check for sqlmatchingpieces error
@@ -657,7 +657,7 @@ namespace Quest.QP5
             void * h = (void *)this.m_handle;
             IntPtr t = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(text);
             ushort * regexpPattern = (ushort *)t.ToPointer();
-            u = QP5_Chunk.QP5Proc16(CK_SQLREGEXPMATCHSNIPPET, h, (int)regexpPattern, (int)flags);
+            u = QP5_Chunk.QP5Proc16(CK_SQLREGEXPMATCHSNIPPET, h, regexpPattern, (int)flags);
             Marshal.FreeHGlobal(t);
 
             // Check for sqlmatchingpieces error
@@ -701,7 +701,7 @@ namespace Quest.QP5
             void * h = (void *)this.m_handle;
             IntPtr t = Marshal.StringToHGlobalUni(XPathExpr);
             ushort * p = (ushort *)t.ToPointer();
-            p = (ushort *)QP5_Chunk.QP5Proc16(PI_XPATHVALUE, h, (int)p, 0);
+            p = (ushort *)QP5_Chunk.QP5Proc16(PI_XPATHVALUE, h, p, 0);
             Marshal.FreeHGlobal(t);
             String desc;
             if (p == (ushort *)-1)
@@ -825,9 +825,9 @@ namespace Quest.QP5
          *
          * @param offset The zero based index
          */
-        public unsafe void GetOffsetInput2Formatted (int offset)
+        public unsafe int GetOffsetInput2Formatted (int offset)
         {
-			QP5_Chunk.QP5Proc16(QP5_CK_GETFORMATTEDOFFSET, (void*)this.m_handle, offset, 0);
+			return QP5_Chunk.QP5Proc16(QP5_CK_GETFORMATTEDOFFSET, (void*)this.m_handle, offset, 0);
 		} // GetOffsetInput2Formatted
 
         /*!
@@ -835,9 +835,9 @@ namespace Quest.QP5
          *
          * @param offset The zero based index
          */
-        public unsafe void GetOffsetFormatted2Input (int offset)
+        public unsafe int GetOffsetFormatted2Input (int offset)
         {
-			QP5_Chunk.QP5Proc16(QP5_CK_GETINPUTOFFSET, (void*)this.m_handle, offset, 0);
+			return QP5_Chunk.QP5Proc16(QP5_CK_GETINPUTOFFSET, (void*)this.m_handle, offset, 0);
 		} // GetOffsetFormatted2Input
 
         #endregion // Utility Operations

@@ -56,6 +56,12 @@ namespace Quest.QP5
         {
             m_handle = handle;
         }
+        /*!
+         * Constructs with a handle returned as int by the engine.
+         */
+        unsafe internal ChunkList(int handle) : this((QP5S_CHUNKLIST *)handle)
+        {
+        }
         #endregion // Construction
         #region Handle
         /*!

@@ -13,6 +13,10 @@ namespace Quest.QP5
             m_handle = handle;
         }
 
+        unsafe internal Formatter(int handle) : this((QP5S_FORMATTER*)handle)
+        {
+        }
+
         Formatter()
         {
         }

@@ -20,6 +20,10 @@ namespace Quest.QP5
             m_parentXPathIter = parent;
         }
 
+        unsafe internal PiItem(int handle, XPathIter parent) : this((QP5S_PI_ITEM*)handle, parent)
+        {
+        }
+
         public virtual unsafe PiItemValueType Type
         {
             get
@@ -54,7 +58,7 @@ namespace Quest.QP5
                 }
 
                 void* x = m_handle;
-                ushort* pName = Module1.QP5Proc16(5521, x, 0, 0);
+                ushort* pName = (ushort*)Module1.QP5Proc16(5521, x, 0, 0);
                 if (pName == (ushort*)-1)
                 {
                     return "";
@@ -149,7 +153,7 @@ namespace Quest.QP5
                 }
 
                 void* x = m_handle;
-                ushort* pValue = Module1.QP5Proc16(5523, x, 0, 0);
+                ushort* pValue = (ushort*)Module1.QP5Proc16(5523, x, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -169,7 +173,7 @@ namespace Quest.QP5
                 }
 
                 void* x = m_handle;
-                ushort* pValue = Module1.QP5Proc16(5284, x, 0, 0);
+                ushort* pValue = (ushort*)Module1.QP5Proc16(5284, x, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -189,7 +193,7 @@ namespace Quest.QP5
                 }
 
                 void* x = m_handle;
-                ushort* pValue = Module1.QP5Proc16(5240, x, 0, 0);
+                ushort* pValue = (ushort*)Module1.QP5Proc16(5240, x, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -202,7 +206,7 @@ namespace Quest.QP5
         public unsafe XmlDocument ParseInfo()
         {
             void* x = m_handle;
-            ushort* pInfo = Module1.QP5Proc16(5285, x, 0, 0);
+            ushort* pInfo = (ushort*)Module1.QP5Proc16(5285, x, 0, 0);
             string myInfoObj;
             if (pInfo == (ushort*)-1)
             {
@@ -225,7 +229,7 @@ namespace Quest.QP5
         public unsafe string ParseInfoAsString()
         {
             void* x = m_handle;
-            ushort* pInfo = Module1.QP5Proc16(5285, x, 0, 0);
+            ushort* pInfo = (ushort*)Module1.QP5Proc16(5285, x, 0, 0);
             string myInfoObj;
             if (pInfo == (ushort*)-1)
             {
@@ -244,7 +248,7 @@ namespace Quest.QP5
             void* x = m_handle;
             IntPtr atn = Marshal.StringToHGlobalUni(attrName);
             ushort* patn = (ushort*)atn.ToPointer();
-            QP5S_PI_ITEM* ph = Module1.QP5Proc16(5223, x, patn, 0);
+            QP5S_PI_ITEM* ph = (QP5S_PI_ITEM*)Module1.QP5Proc16(5223, x, patn, 0);
             Marshal.FreeHGlobal(atn);
             return new PiItem(ph, this.m_parentXPathIter);
         }
@@ -254,7 +258,7 @@ namespace Quest.QP5
             void* x = m_handle;
             IntPtr atn = Marshal.StringToHGlobalUni(attrName);
             ushort* patn = (ushort*)atn.ToPointer();
-            ushort* pValue = Module1.QP5Proc16(5256, x, patn, 0);
+            ushort* pValue = (ushort*)Module1.QP5Proc16(5256, x, patn, 0);
             Marshal.FreeHGlobal(atn);
             if (pValue == (ushort*)-1)
             {
@@ -399,11 +403,11 @@ namespace Quest.QP5
             QP5S_PI_ITEM* piHandle;
             if (m_currentPiItem == null)
             {
-                piHandle = Module1.QP5Proc16(5197, m_parentXPathIter.Handle, 0, 0);
+                piHandle = (QP5S_PI_ITEM*)Module1.QP5Proc16(5197, m_parentXPathIter.Handle, 0, 0);
             }
             else
             {
-                piHandle = Module1.QP5Proc16(5198, m_parentXPathIter.Handle, 0, 0);
+                piHandle = (QP5S_PI_ITEM*)Module1.QP5Proc16(5198, m_parentXPathIter.Handle, 0, 0);
             }
             if (piHandle != null)
             {

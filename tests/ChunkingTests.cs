@@ -307,7 +307,7 @@ namespace ManagedQP5.Tests
         public void ExampleProgramPrintsEachChunk()
         {
             string path = Path.GetTempFileName();
-            File.WriteAllText(path, Script);
+            File.WriteAllText(path, Script + "; select (a from t");
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
@@ -325,6 +325,7 @@ namespace ManagedQP5.Tests
             string text = output.ToString();
             Assert.Contains("-- line 1, column 1: Select\nselect a, b from emp where x = 'a;b'\n", text);
             Assert.Contains("-- line 8, column 1: CreateView\n", text);
+            Assert.Contains("-- Error (Syntax): Syntax error: unclosed '(' at line 9, column 10\n", text);
             Assert.Contains("-- formatted:\nSELECT a, b\nFROM emp\nWHERE x = 'a;b'\n", text);
         }
     }

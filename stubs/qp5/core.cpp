@@ -173,9 +173,9 @@ static const struct { int get, set; BoolSetting m; } boolSettings[] = {
     {5137, 5134, &Settings::commented}, {5185, 5184, &Settings::keepWs}, {5157, 5154, &Settings::ansiQuotes},
     {5108, 5105, &Settings::decComma}, {5136, 5133, &Settings::batchIsBatch}, {5103, 5102, &Settings::batchIsTop}};
 
+// handles are never reused, so a stale one held by a wrapper object is refused, not misread
 static void cleanup() {
   for (size_t h = 1; h < table.size(); h++) drop((int)h);
-  table.assign(1, nullptr);
   format_cleanup();
 }
 

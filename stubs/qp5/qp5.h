@@ -83,7 +83,7 @@ struct List : Obj {
 };
 struct Chunk : Obj {
   std::shared_ptr<Source> src;
-  int self = 0, list = 0, off = 0, len = 0, termLen = 0, line = 1, col = 1;
+  int self = 0, list = 0, pos = 0, off = 0, len = 0, termLen = 0, line = 1, col = 1;
   std::vector<Tok> toks;
   int type = 1, subtype = 1, piVersion = 33;
   ustr name;

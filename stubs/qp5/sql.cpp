@@ -43,12 +43,12 @@ static bool word_start(char16_t c) { return (c < 128 && isalpha(c)) || c == '_' 
 static bool word_char(char16_t c) { return word_start(c) || digit(c) || c == '$' || c == '#'; }
 static bool space(char16_t c) { return c == ' ' || c == '\t' || c == '\r' || c == '\n' || c == '\f' || c == '\v'; }
 
-void line_col(const ustr &t, int off, int &line, int &col) {
-  line = 1;
-  int ls = 0;
-  for (int i = 0; i < off && i < (int)t.size(); i++)
-    if (t[i] == '\n') { line++; ls = i + 1; }
-  col = off - ls + 1;
+// the line and column of off, scanning on from a known offset, line and column
+static void line_col(const ustr &t, int from, int line, int col, int off, int &l, int &c) {
+  for (int i = from; i < off; i++)
+    if (t[i] == '\n') line++, col = 1;
+    else col++;
+  l = line, c = col;
 }
 
 // the end of a delimited token starting at i with delimiter q (doubled inside), or npos when unterminated
@@ -216,7 +216,9 @@ static ustr trim(const ustr &s) {
 
 static std::vector<Part> split(const ustr &t, const Settings &s, const std::vector<Tok> &toks) {
   std::vector<Part> parts;
-  auto first_tok = [&](int off) { int i = 0; while (i < (int)toks.size() && toks[i].off < off) i++; return i; };
+  auto first_tok = [&](int off) {
+    return (int)(std::lower_bound(toks.begin(), toks.end(), off, [](const Tok &k, int o) { return k.off < o; }) - toks.begin());
+  };
   if (!s.batchRe.empty()) {
     regex_t re;
     if (regcomp(&re, u8(s.batchRe).c_str(), REG_EXTENDED | REG_ICASE) == 0) {
@@ -224,8 +226,8 @@ static std::vector<Part> split(const ustr &t, const Settings &s, const std::vect
       for (size_t ls = 0; ls <= t.size();) {
         size_t le = t.find(u'\n', ls);
         if (le == ustr::npos) le = t.size();
-        bool inside = false;
-        for (auto &k : toks) inside |= k.off < (int)ls && (int)ls < k.off + k.len;
+        int before = first_tok((int)ls) - 1;  // the token that may span the line start
+        bool inside = before >= 0 && toks[before].off + toks[before].len > (int)ls;
         std::string line = u8(trim(t.substr(ls, le - ls)));
         regmatch_t m;
         if (!inside && !line.empty() && regexec(&re, line.c_str(), 1, &m, 0) == 0 && m.rm_so == 0 && m.rm_eo == (regoff_t)line.size()) {
@@ -294,7 +296,8 @@ static int make_list(const ustr &text, const Settings &s) {
     c0.toks.assign(toks.begin() + p.a, toks.begin() + p.b);
     c0.off = s.keepWs ? p.rawStart : toks[p.a].off;
     c0.len = (s.keepWs ? p.rawEnd : toks[p.b - 1].off + toks[p.b - 1].len) - c0.off;
-    line_col(t, c0.off, c0.line, c0.col);
+    const Tok *ref = p.a > 0 ? &toks[p.a - 1] : nullptr;
+    line_col(t, ref ? ref->off : 0, ref ? ref->line : 1, ref ? ref->col : 1, c0.off, c0.line, c0.col);
     c0.subtype = classify(t, c0.toks, c0.name);
     c0.type = p.batch && s.batchIsBatch && !s.batchIsTop ? 1030 : c0.subtype;
     c0.piVersion = s.piVersion;
@@ -303,6 +306,7 @@ static int make_list(const ustr &text, const Settings &s) {
   for (size_t i = 0; i < made.size(); i++) {
     int end = made[i]->off + made[i]->len;
     made[i]->termLen = (i + 1 < made.size() ? made[i + 1]->off : (int)t.size()) - end;
+    made[i]->pos = (int)i;
     L->chunks.push_back(made[i]->self);
   }
   return lh;
@@ -541,7 +545,7 @@ static int snippets(Chunk *c, intptr_t p1, bool noComments) {
     size_t so = pos + m.rm_so, eo = pos + m.rm_eo;
     Snippet *n = new Snippet;
     n->chunk = c->self, n->off = c->off + map[so], n->len = map[eo] - map[so];
-    line_col(src, n->off, n->line, n->col);
+    line_col(src, c->off, c->line, c->col, n->off, n->line, n->col);
     int h = put(n);
     c->owned.push_back(h);
     (prev ? prev->next : first) = h;
@@ -702,7 +706,11 @@ static bool list_msg(int msg, int h, intptr_t p1, int p2, int &r) {
       r = put(F);
       for (int ch : L->chunks) {
         Chunk *c = get<Chunk>(ch);
-        if (c->off < p1 + p2 && p1 < c->off + c->len) F->chunks.push_back(copy_chunk(c, r)->self);
+        if (c->off < p1 + p2 && p1 < c->off + c->len) {
+          Chunk *f = copy_chunk(c, r);
+          f->pos = (int)F->chunks.size();
+          F->chunks.push_back(f->self);
+        }
       }
       break;
     }
@@ -742,9 +750,7 @@ static bool chunk_msg(int msg, int h, intptr_t p1, int p2, int &r) {
     case 5344: r = c->len; break;
     case 5301: {
       List *L = get<List>(c->list);
-      auto &v = L->chunks;
-      auto i = std::find(v.begin(), v.end(), h);
-      r = i != v.end() && i + 1 != v.end() ? *(i + 1) : 0;
+      r = c->pos + 1 < (int)L->chunks.size() ? L->chunks[c->pos + 1] : 0;
       break;
     }
     case 5336:

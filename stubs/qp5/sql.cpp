@@ -94,8 +94,9 @@ std::vector<Tok> tokenize(const ustr &t, const Settings &s) {
       k.cat = C_NUMBER;
       j = i;
       while (j < n && digit(t[j])) j++;
-      if (j < n && (t[j] == '.' || (s.decComma && t[j] == ',')) && j + 1 < n && (digit(t[j + 1]) || t[j] == '.') &&
-          !(j + 1 < n && t[j + 1] == '.')) {
+      bool point = j < n && t[j] == '.' && !(j + 1 < n && t[j + 1] == '.');            // 1.5 or 1. but not 1..2
+      bool comma = j + 1 < n && s.decComma && t[j] == ',' && digit(t[j + 1]);  // 1,5
+      if (point || comma) {
         j++;
         while (j < n && digit(t[j])) j++;
       }

@@ -116,7 +116,6 @@ namespace ManagedQP5.Tests
         {
             XPathIter iter = chunk.CreateXPathIterator("//TOKEN");
             Assert.Equal(10, Items(iter).Count);
-            iter.SetExpressionMaxResults(3);
             XPathIter limited = chunk.CreateXPathIterator("//TOKEN");
             limited.SetExpressionMaxResults(3);
             Assert.Equal(new[] { "select", "a", "," }, Items(limited).Select(i => i.Value));

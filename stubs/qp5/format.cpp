@@ -25,7 +25,7 @@ struct OptGui : Obj {
 
 static int g_builtin = 0, g_caseonly = 0;
 void format_cleanup() { g_builtin = g_caseonly = 0; }
-int builtin_formatter() {
+static int builtin_formatter() {
   if (!get<Formatter>(g_builtin)) g_builtin = put(new Formatter);
   return g_builtin;
 }

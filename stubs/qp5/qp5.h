@@ -53,7 +53,6 @@ enum Cat { C_KEYWORD, C_IDENT, C_QIDENT, C_STRING, C_NUMBER, C_PARAM, C_OPERATOR
 enum { CM_BLOCK, CM_DASH, CM_HASH };
 struct Tok { int cat, off, len, line, col, sub; bool bad; };
 std::vector<Tok> tokenize(const ustr &t, const Settings &s);
-extern const char *cat_names[];
 bool is_word(const ustr &t, const Tok &k, const char *w);
 const char *language_name(int id);
 
@@ -99,13 +98,9 @@ struct Piece : Obj { int chunk = 0, tok = 0, nextMatch = 0; };
 struct Snippet : Obj { int chunk = 0, off = 0, len = 0, line = 0, col = 0, next = 0; };
 
 bool canceled(Chunk *c);
-void ensure_parsed(Chunk *c);
-xmlDocPtr build_parse_info(Chunk *c, int flags, std::vector<xmlNodePtr> *tokNode);
 std::shared_ptr<PiDoc> xpath_doc(Chunk *c);
 std::string dump_node(xmlNodePtr n);
 xmlNodePtr chunk_node(PiDoc *d);
-std::string fmt_chunk(Chunk *c, int formatter);
-int builtin_formatter();
 
 // each part answers its own messages: true when msg is one of its numbers
 bool sql_msg(int msg, int h, intptr_t p1, int p2, int &r);

@@ -9,7 +9,7 @@
 #include <cstring>
 #include <map>
 
-const char *cat_names[] = {"keyword", "identifier", "quoted identifier", "string", "number",
+static const char *cat_names[] = {"keyword", "identifier", "quoted identifier", "string", "number",
                            "parameter", "operator", "punctuation", "comment"};
 
 // ---------------------------------------------------------------- keywords (one table, every language)
@@ -320,7 +320,7 @@ bool canceled(Chunk *c) {
 }
 static bool can_be_parsed(Chunk *c) { return c->subtype != 1 && c->subtype != 3 && c->subtype != 4 && c->subtype != 5; }
 
-void ensure_parsed(Chunk *c) {
+static void ensure_parsed(Chunk *c) {
   if (c->parsed) return;
   MsgList *m = msgs(c->msgs);
   m->m.clear();
@@ -364,7 +364,7 @@ static ustr undelimited(const ustr &s, const ustr &q) {
   return r;
 }
 
-xmlDocPtr build_parse_info(Chunk *c, int flags, std::vector<xmlNodePtr> *tokNode) {
+static xmlDocPtr build_parse_info(Chunk *c, int flags, std::vector<xmlNodePtr> *tokNode) {
   const ustr &t = c->src->text;
   xmlDocPtr doc = xmlNewDoc(BAD_CAST "1.0");
   xmlNodePtr root = xmlNewNode(nullptr, BAD_CAST "PARSEINFO");

@@ -419,6 +419,15 @@ std::string dump_node(xmlNodePtr n) {
   return s;
 }
 
+// a new piece of the chunk's token tok, freed with the chunk
+static Piece *new_piece(Chunk *c, int tok, int &h) {
+  Piece *p = new Piece;
+  p->chunk = c->self, p->tok = tok;
+  h = put(p);
+  c->owned.push_back(h);
+  return p;
+}
+
 std::shared_ptr<PiDoc> xpath_doc(Chunk *c) {
   if (c->xdoc) return c->xdoc;
   List *L = get<List>(c->list);
@@ -429,10 +438,9 @@ std::shared_ptr<PiDoc> xpath_doc(Chunk *c) {
   c->pieces.clear();
   for (size_t i = 0; i < c->toks.size(); i++)
     if (c->toks[i].cat != C_COMMENT && d->tokNode[i]) {
-      Piece *p = new Piece;
-      p->chunk = c->self, p->tok = (int)i;
-      c->pieces.push_back(put(p));
-      c->owned.push_back(c->pieces.back());
+      int h;
+      new_piece(c, (int)i, h);
+      c->pieces.push_back(h);
     }
   return d;
 }
@@ -497,10 +505,8 @@ static int match_list(Chunk *c, const std::vector<int> &tokIdx) {
   int first = 0;
   Piece *prev = nullptr;
   for (int i : tokIdx) {
-    Piece *p = new Piece;
-    p->chunk = c->self, p->tok = i;
-    int h = put(p);
-    c->owned.push_back(h);
+    int h;
+    Piece *p = new_piece(c, i, h);
     (prev ? prev->nextMatch : first) = h;
     prev = p;
   }

@@ -211,7 +211,7 @@ bool xpath_msg(int msg, int h, intptr_t p1, int p2, int &r) {
       if (!c) { r = refuse(msg, h, msg == 5131 ? -1 : 0, "not a chunk"); return true; }
       auto d = xpath_doc(c);
       if (msg != 5131) { r = new_iter(d, chunk_node(d.get()), msg == 5086 ? (int)p1 : 0, p1); return true; }
-      xmlXPathObjectPtr o = valid(u8(in16(p1))) ? eval(d.get(), chunk_node(d.get()), u8(in16(p1))) : nullptr;
+      xmlXPathObjectPtr o = eval(d.get(), chunk_node(d.get()), u8(in16(p1)));  // null for a bad expression
       r = o ? out8(xstr(xmlXPathCastToString(o))) : -1;
       if (o) xmlXPathFreeObject(o);
       return true;

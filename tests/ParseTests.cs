@@ -103,6 +103,8 @@ namespace ManagedQP5.Tests
             Assert.Equal(0, chunk.ParseInfo(ParseInfoFlag.Nil).SelectNodes("//TOKEN").Count);
             Assert.True(chunk.SetParseInfoVersion(ParseInfoVersion.v32));
             Assert.Contains("version=\"32\"", chunk.ParseInfoAsString(ParseInfoFlag.Nil));
+            Assert.Equal("select /* b */ a -- x\nfrom emp",
+                shell.BuildSqlFromXml(Chunk("select /* b */ a -- x\nfrom emp").ParseInfoAsString(AllTokens | ParseInfoFlag.Comments)));
         }
 
         [Fact]

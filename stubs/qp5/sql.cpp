@@ -471,15 +471,16 @@ static std::string chunk_xml(Chunk *c) {
   return s;
 }
 
-static void collect_text(xmlNodePtr n, std::string &r) {
+static void collect_text(xmlNodePtr n, std::string &r, bool &afterLineComment) {
   for (; n; n = n->next) {
     if (n->type != XML_ELEMENT_NODE) continue;
     if (!xmlStrcmp(n->name, BAD_CAST "TOKEN") || !xmlStrcmp(n->name, BAD_CAST "COMMENT")) {
       xmlChar *s = xmlNodeGetContent(n);
-      r += (r.empty() ? "" : " ") + std::string((const char *)s);
+      r += (r.empty() ? "" : afterLineComment ? "\n" : " ") + std::string((const char *)s);
+      afterLineComment = !xmlStrcmp(n->name, BAD_CAST "COMMENT") && (s[0] == '#' || !xmlStrncmp(s, BAD_CAST "--", 2));
       xmlFree(s);
     } else
-      collect_text(n->children, r);
+      collect_text(n->children, r, afterLineComment);
   }
 }
 
@@ -640,7 +641,8 @@ static bool catalog_msg(int msg, int h, intptr_t p1, int p2, int &r) {
     case 5124: {
       std::string x = u8(in16(p1)), s;
       xmlDocPtr d = xmlReadMemory(x.data(), (int)x.size(), nullptr, "UTF-8", XML_PARSE_NONET | XML_PARSE_NOERROR | XML_PARSE_NOWARNING);
-      if (d) collect_text(d->children, s), xmlFreeDoc(d);
+      bool afterLineComment = false;
+      if (d) collect_text(d->children, s, afterLineComment), xmlFreeDoc(d);
       r = out8(s);
       return true;
     }

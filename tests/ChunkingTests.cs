@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using Quest.QP5;
 using Xunit;
@@ -148,6 +149,26 @@ namespace ManagedQP5.Tests
             Assert.False(list.Disposed);
             list.Dispose();
             Assert.True(list.Disposed);
+            // a list that is dropped without Dispose is freed when it is collected
+            int live = LiveLists();
+            ((Action)(() => shell.Chunks("select 1 from dual").GetFragmentChunkList(0, 1)))();
+            Assert.Equal(live, LiveLists());
+            // but not while the messages or the snippets of one of its chunks are held
+            MessageList messages = ((Func<MessageList>)(() => shell.Chunks("select (1 from dual").First().Messages))();
+            SqlMatchingSnippetList snippets = ((Func<SqlMatchingSnippetList>)(() =>
+                shell.Chunks("select 1 from dual").First().SqlMatchingSnippets("dual", SqlSearchFlag.StatementCompare)))();
+            Assert.Equal(live + 2, LiveLists());
+            Assert.StartsWith("Syntax error: unclosed '('", messages.Single().Text);
+            Assert.Equal("dual", snippets.Single().Text);
+        }
+
+        // the engine's live chunk lists, once every dropped list has been collected
+        private static int LiveLists()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Match m = Regex.Match(Shell.RuntimeProbe(), " List=([0-9]+)");
+            return m.Success ? int.Parse(m.Groups[1].Value) : 0;
         }
 
         [Fact]

@@ -83,6 +83,7 @@ namespace ManagedQP5.Tests
             Assert.False(messages.MoveNext());
             messages.Reset();
             Assert.Equal(first, messages.Select(m => m.Text));
+            Assert.Equal(first, messages.Select(m => m.Text));
         }
 
         [Fact]

@@ -76,7 +76,12 @@ namespace ManagedQP5.Tests
         {
             Chunk chunk = Chunk(Sql);
             Chunk pattern = Chunk("a = 9");
-            Assert.Equal(new[] { "a@24", "a@34" }, Texts(chunk.SqlMatchingPieces(pattern, SqlSearchFlag.StatementCompare)));
+            SqlMatchingPieceList found = chunk.SqlMatchingPieces(pattern, SqlSearchFlag.StatementCompare);
+            Assert.Equal(new[] { "a@24", "a@34" }, Texts(found).ToArray());
+            Assert.Equal(new[] { "a@24", "a@34" }, Texts(found).ToArray());
+            found.Reset();
+            Assert.True(found.MoveNext());
+            Assert.Equal(new[] { "a@24" }, Texts(new[] { found.Current }));
             Assert.Null(chunk.SqlMatchingPieces(Chunk("b = 1"), SqlSearchFlag.StatementCompare));
         }
 
@@ -99,7 +104,12 @@ namespace ManagedQP5.Tests
             Assert.Equal(new[] { "a = 1", "a = 2" }, snippets.Select(s => s.Text));
             Assert.All(snippets, s => Assert.Equal(s.Text, script.Substring(s.Offset, s.Size)));
             Assert.Equal(new[] { 2, 25 }, new[] { snippets[0].Line, snippets[0].Column });
-            Assert.Equal(3, chunk.SqlMatchingSnippets("a = [0-9]", SqlSearchFlag.StatementCompare).Count());
+            SqlMatchingSnippetList all = chunk.SqlMatchingSnippets("a = [0-9]", SqlSearchFlag.StatementCompare);
+            Assert.Equal(3, all.Count());
+            Assert.Equal(3, all.Count());
+            all.Reset();
+            Assert.True(all.MoveNext());
+            Assert.Equal("a = 1", all.Current.Text);
             Assert.Null(chunk.SqlMatchingSnippets("nothing", SqlSearchFlag.StatementCompare));
         }
 
@@ -132,6 +142,8 @@ namespace ManagedQP5.Tests
         public void TraceWritesALinePerCallAndTheMarks()
         {
             string path = Path.GetTempFileName();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();  // no dropped list is freed, and traced, while the trace is on
             Shell.Trace(path, true);
             Assert.Equal(Language.Oracle, shell.Language);
             Shell.TraceMark("here");

@@ -38,7 +38,9 @@ namespace ManagedQP5.Tests
         [Fact]
         public void SelectItemsFindsTokensWithTheirLocations()
         {
-            List<PiItem> items = chunk.SelectItems("//TOKEN[@cat='identifier']").ToList();
+            PiItemList found = chunk.SelectItems("//TOKEN[@cat='identifier']");
+            List<PiItem> items = found.ToList();
+            Assert.Equal(4, found.Count());
             Assert.Equal(new[] { "a", "b", "emp", "a" }, items.Select(i => i.Value));
             Assert.Equal(new[] { 8, 11, 18, 28 }, items.Select(i => i.Column));
             Assert.Equal(new[] { 7, 10, 17, 27 }, items.Select(i => i.Offset));
@@ -169,6 +171,8 @@ namespace ManagedQP5.Tests
             Assert.Equal(10, pieces.Count);
             Assert.Equal(new[] { "select", "a", ",", "b", "from", "emp", "where", "a", ">", "10" },
                 pieces.Select(p => Items(new XPathIter(".", p)).Single().Value));
+            Assert.Equal(10, pieces.Count);
+            Assert.Equal(10, pieces.Count());
         }
 
         [Fact]

@@ -798,7 +798,7 @@ namespace Quest.QP5
 		}
 		public virtual IEnumerator<Quest.QP5.Piece> GetEnumerator()
 		{
-			return this;
+			return new SqlMatchingPieceList(this.m_firstPiece);
 		}
 		object IEnumerator.Current
 		{
@@ -816,7 +816,7 @@ namespace Quest.QP5
 		}
 		public virtual void Reset()
 		{
-			this.m_currentPiece = this.m_firstPiece;
+			this.m_currentPiece = null;
 		}
 		[return: MarshalAs(UnmanagedType.U1)]
 		unsafe public virtual bool MoveNext()

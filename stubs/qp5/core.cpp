@@ -10,6 +10,7 @@
 #include <cstring>
 #include <fstream>
 #include <map>
+#include <mutex>
 #include <sstream>
 #include <typeinfo>
 
@@ -260,6 +261,8 @@ static int dispatch(int msg, int h, intptr_t p1, int p2) {
 }
 
 extern "C" __attribute__((visibility("default"))) int QP5Proc16(int message, void *handle, intptr_t param1, int param2) {
+  static std::recursive_mutex one;  // a wrapper's finalizer frees its list from the finalizer thread
+  std::lock_guard<std::recursive_mutex> hold(one);
   int h = (int)(intptr_t)handle;
   int r = dispatch(message, h, param1, param2);
   if (g_trace && message != 5009) {

@@ -520,7 +520,7 @@ namespace Quest.QP5
                 return new MessageList(
                     QP5_Chunk.QP5Proc16(QP5_CK_GETMESSAGECOUNT, (void*)m_handle, 0, 0), 
                     QP5_Chunk.QP5Proc16(QP5_GETMYLIST, (void*)m_handle, 0, 0)
-                    );
+                    ) { m_parentChunk = this };
             } // get
         } // Messages
         /*!
@@ -663,7 +663,7 @@ namespace Quest.QP5
             // Check for sqlmatchingpieces error
             if (u != 0)
             {
-                return (new SqlMatchingSnippetList(new Snippet(u)));
+                return (new SqlMatchingSnippetList(new Snippet(u), this));
             } // if
             return null;
         } // SqlMatchingSnippets

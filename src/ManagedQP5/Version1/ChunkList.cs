@@ -355,6 +355,13 @@ namespace Quest.QP5
 			Dispose(true);
 			GC.SuppressFinalize(this);
 		} // Dispose
+        /*!
+         *	Frees the list when it is collected without Dispose.
+         */
+        ~ChunkList()
+        {
+            Dispose(false);
+        } // ~ChunkList
         #endregion // IDisposable Members
         #region Data members
         private unsafe QP5S_CHUNKLIST * m_handle;

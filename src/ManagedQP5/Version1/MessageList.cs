@@ -103,6 +103,7 @@ namespace Quest.QP5
          */
         public virtual IEnumerator<Message> GetEnumerator()
         {
+            Reset();
             return this;
         } // GetEnumerator
         #endregion // IEnumerable
@@ -185,6 +186,7 @@ namespace Quest.QP5
         private int m_listHandle;
         private int m_index;
         private Message m_currentMessage;
+        internal Chunk m_parentChunk; // a chunk's messages live as long as the chunk and its list
         #endregion // Data members
     } // MessageList (class)
     #endregion // MessageList

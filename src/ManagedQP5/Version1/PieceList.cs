@@ -32,7 +32,7 @@ namespace Quest.QP5
          */
         public virtual IEnumerator GetEnumeratorBase()
         {
-            return GetEnumerator(); // Return this
+            return GetEnumerator();
         } // GetEnumeratorBase
         /*!
          * Returns the enumerator.
@@ -48,7 +48,7 @@ namespace Quest.QP5
          */
         public virtual IEnumerator<Piece> GetEnumerator()
         {
-            return this; // Return this
+            return new PieceList(m_parentChunk); // A new enumerator from the first piece
         } // GetEnumerator
         #endregion // IEnumerable
         #region Properties

@@ -7,12 +7,13 @@ namespace Quest.QP5
 
     public class SqlMatchingSnippetList : System.Collections.Generic.IEnumerable<Snippet>, System.Collections.Generic.IEnumerator<Snippet>
     {
-        private Chunk m_parentChunk; // Not by design, but it doesn't hurt.
+        private Chunk m_parentChunk; // keeps the chunk, and so its list, alive while its snippets are read
         private Snippet m_firstSnippet;
-        private Snippet m_currentSnippet; // null until Reset() or MoveNext() is called
+        private Snippet m_currentSnippet; // null until MoveNext() is called, and again after Reset()
 
-        internal SqlMatchingSnippetList(Snippet first_snippet)
+        internal SqlMatchingSnippetList(Snippet first_snippet, Chunk parent)
         {
+            m_parentChunk = parent;
             m_firstSnippet = first_snippet;
             m_currentSnippet = null;
         }
@@ -35,7 +36,7 @@ namespace Quest.QP5
 
         public virtual System.Collections.Generic.IEnumerator<Snippet> GetEnumerator()
         {
-            return this;
+            return new SqlMatchingSnippetList(m_firstSnippet, m_parentChunk);
         }
 
         object System.Collections.IEnumerator.Current
@@ -50,7 +51,7 @@ namespace Quest.QP5
 
         public virtual void Reset()
         {
-            m_currentSnippet = m_firstSnippet;
+            m_currentSnippet = null;
         }
 
         public virtual unsafe bool MoveNext()

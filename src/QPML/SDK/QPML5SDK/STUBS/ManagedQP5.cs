@@ -370,7 +370,7 @@ namespace Quest.QP5
 
         public virtual IEnumerator<PiItem> GetEnumerator()
         {
-            return this;
+            return new PiItemList(m_parentXPathIter);
         }
 
         object IEnumerator.Current

@@ -73,7 +73,7 @@ namespace Quest.QP5
          */
         public unsafe bool Parse()
         {
-            return QP5_Chunk.QP5Proc16(QP5_CK_PARSE, (void*)m_handle, 0, 0) != 0;
+            return QP5Module.QP5Proc16(QP5_CK_PARSE, (void*)m_handle, 0, 0) != 0;
         }
         /*!
          * @brief Sets the ParseInfo format version.
@@ -88,11 +88,11 @@ namespace Quest.QP5
         {
             get
             {
-                return (ParseInfoVersion) QP5_Chunk.QP5Proc16(QP5_CK_GETPIOPTIONS, (void*)m_handle, 0, 0);
+                return (ParseInfoVersion) QP5Module.QP5Proc16(QP5_CK_GETPIOPTIONS, (void*)m_handle, 0, 0);
             } // get
             set
             {
-                QP5_Chunk.QP5Proc16(QP5_CK_SETPIOPTIONS, (void*)m_handle, (int)value, 0);
+                QP5Module.QP5Proc16(QP5_CK_SETPIOPTIONS, (void*)m_handle, (int)value, 0);
             } // set
         } // ParseInfoVersion (property)
         /*!
@@ -107,7 +107,7 @@ namespace Quest.QP5
          */
         public unsafe bool SetParseInfoVersion(ParseInfoVersion version)
         {
-            return QP5_Chunk.QP5Proc16(QP5_CK_SETPIOPTIONS, (void*)m_handle, (int)version, 0) != 0;
+            return QP5Module.QP5Proc16(QP5_CK_SETPIOPTIONS, (void*)m_handle, (int)version, 0) != 0;
         } // SetParseInfoVersion
         /*!
          * @brief Retrieves ParseInfo associated with this chunk.
@@ -118,7 +118,7 @@ namespace Quest.QP5
         {
             String piString;
             void * h = (void *)m_handle;
-            ushort * p = (ushort *)QP5_Chunk.QP5Proc16(QP5_CK_GETPIOUT, h , (int) flags, 0);
+            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETPIOUT, h , (int) flags, 0);
 
             if (p == (ushort *)-1)
             {
@@ -151,7 +151,7 @@ namespace Quest.QP5
         {
             String piString;
             void* h = (void*)m_handle;
-            ushort* p = (ushort*)QP5_Chunk.QP5Proc16(QP5_CK_GETPIOUT, h, (int)flags, 0);
+            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETPIOUT, h, (int)flags, 0);
 
             if (p == (ushort *)-1)
             {
@@ -174,7 +174,7 @@ namespace Quest.QP5
         public virtual unsafe bool WriteParseInfoIntoHandle(ParseInfoFlag flags, SafeFileHandle file_handle)
         {
             IntPtr handle = file_handle.DangerousGetHandle();
-            return (QP5_Chunk.QP5Proc16(QP5_CK_GETPIOUTFILE, (void*)m_handle, (int)flags, handle.ToInt32()) != 0);
+            return (QP5Module.QP5Proc16(QP5_CK_GETPIOUTFILE, (void*)m_handle, (int)flags, handle.ToInt32()) != 0);
         } // WriteParseInfoIntoHandle
         #endregion // IParsable
         #region Formatting Operations
@@ -188,7 +188,7 @@ namespace Quest.QP5
         public unsafe string FormattedText(Formatter formatter)
         {
             String xformString;
-            ushort* p = (ushort*)QP5_Chunk.QP5Proc16(QP5_CK_GETXFORM, (void*)this.m_handle, formatter.Handle, 0);
+            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, (void*)this.m_handle, formatter.Handle, 0);
 
             if (p == (ushort *)-1)
             {
@@ -213,9 +213,9 @@ namespace Quest.QP5
         public unsafe string FormattedText()
         {
             String xformString;
-            QP5S_FORMATTER * f = (QP5S_FORMATTER *)QP5_Chunk.QP5Proc16(QP5_XF_PLAIN, (void*)0, 0, 0);
+            QP5S_FORMATTER * f = (QP5S_FORMATTER *)QP5Module.QP5Proc16(QP5_XF_PLAIN, (void*)0, 0, 0);
             void * h = (void *)this.m_handle;
-            ushort* p = (ushort*)QP5_Chunk.QP5Proc16(QP5_CK_GETXFORM, h, (int)f, 0);
+            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, h, (int)f, 0);
 
             if (p == (ushort *)-1)
             {
@@ -239,8 +239,8 @@ namespace Quest.QP5
         {
             String xformString;
             void * h = (void *)this.m_handle;
-            QP5S_FORMATTER * f = (QP5S_FORMATTER *)QP5_Chunk.QP5Proc16(QP5_XF_CASEONLY, (void*)0, 0, 0);
-            ushort* p = (ushort*)QP5_Chunk.QP5Proc16(QP5_CK_GETXFORM, h, (int)f, 0);
+            QP5S_FORMATTER * f = (QP5S_FORMATTER *)QP5Module.QP5Proc16(QP5_XF_CASEONLY, (void*)0, 0, 0);
+            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, h, (int)f, 0);
 
             if (p == (ushort *)-1)
             {
@@ -268,7 +268,7 @@ namespace Quest.QP5
         {
             String s;
             void * h = (void *)this.m_handle;
-            ushort * p = (ushort *)QP5_Chunk.QP5Proc16(QP5_CK_CONTTOXML, h, 0, 0);
+            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_CONTTOXML, h, 0, 0);
 
             if (p == (ushort *)-1)
             {
@@ -304,7 +304,7 @@ namespace Quest.QP5
         {
             String s;
             void * h = (void *)this.m_handle;
-            ushort * p = (ushort *)QP5_Chunk.QP5Proc16(QP5_CK_CONTTOXML, h, 0, 0);
+            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_CONTTOXML, h, 0, 0);
 
             if (p == (ushort *)-1)
             {
@@ -332,7 +332,7 @@ namespace Quest.QP5
          */
         public unsafe bool ComparesWithSql(Chunk chunk, SqlCompareFlag flags)
         {
-            return (QP5_Chunk.QP5Proc16(CK_COMPARESWITHSQL, (void*)m_handle, (int)chunk.m_handle, (int)flags) != 0);
+            return (QP5Module.QP5Proc16(CK_COMPARESWITHSQL, (void*)m_handle, (int)chunk.m_handle, (int)flags) != 0);
         } // ComparesWithSql(Chunk)
         /*!
          * @brief Compares the variable portions of a Chunk with another.
@@ -350,7 +350,7 @@ namespace Quest.QP5
             void * h = (void *)this.m_handle;
             IntPtr t = Marshal.StringToHGlobalUni(text);
             ushort * p = (ushort *)t.ToPointer();
-            int res = QP5_Chunk.QP5Proc16(CK_COMPARESWITHSQLTEXT, h, p, (int)flags);
+            int res = QP5Module.QP5Proc16(CK_COMPARESWITHSQLTEXT, h, p, (int)flags);
             Marshal.FreeHGlobal(t);
             return (res != 0);
         } // ComparesWithSql(string)
@@ -365,7 +365,7 @@ namespace Quest.QP5
             {
                 String text;
                 void * h = (void *)this.m_handle;
-                ushort * p = (ushort *)QP5_Chunk.QP5Proc16(QP5_CK_GETTEXT, h, 0, 0);
+                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETTEXT, h, 0, 0);
 
                 if (p == (ushort *)-1)
                 {
@@ -391,7 +391,7 @@ namespace Quest.QP5
             {
                 String text;
                 void * h = (void *)this.m_handle;
-                ushort * p = (ushort *)QP5_Chunk.QP5Proc16(QP5_CK_TERMINATORTEXT, h, 0, 0);
+                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_TERMINATORTEXT, h, 0, 0);
 
                 if (p == (ushort *)-1)
                 {
@@ -413,7 +413,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (ChunkTypes)QP5_Chunk.QP5Proc16(QP5_CK_GETCONTENTTYPE, (void*)m_handle, 0, 0);
+                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETCONTENTTYPE, (void*)m_handle, 0, 0);
             } // get
         } // ContentType
         /*!
@@ -423,7 +423,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (ChunkTypes)QP5_Chunk.QP5Proc16(QP5_CK_GETCONTENTTYPE, (void*)m_handle, 0, 0);
+                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETCONTENTTYPE, (void*)m_handle, 0, 0);
             } // get
         } // ContentType
         /*!
@@ -433,7 +433,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (ChunkTypes)QP5_Chunk.QP5Proc16(QP5_CK_GETPCONTENT, (void*)m_handle, 0, 0);
+                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETPCONTENT, (void*)m_handle, 0, 0);
             } // get
         } // ChunkSubtype
         /*!
@@ -445,7 +445,7 @@ namespace Quest.QP5
             {
                 String text;
                 void * h = (void *)this.m_handle;
-                ushort * p = (ushort *)QP5_Chunk.QP5Proc16(QP5_CK_GETCONTENTNAME, h, 0, 0);
+                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETCONTENTNAME, h, 0, 0);
 
                 if (p == (ushort *)-1)
                 {
@@ -467,7 +467,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (Language)QP5_Chunk.QP5Proc16(QP5_CK_GETLANGUAGE, (void*)m_handle, 0, 0);
+                return (Language)QP5Module.QP5Proc16(QP5_CK_GETLANGUAGE, (void*)m_handle, 0, 0);
             } // get
         } // Language property
         /*!
@@ -477,7 +477,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5_Chunk.QP5Proc16(CK_GETLINE, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CK_GETLINE, (void*)m_handle, 0, 0);
             } // get
         } // Line
         /*!
@@ -487,7 +487,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5_Chunk.QP5Proc16(CK_GETCOLUMN, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CK_GETCOLUMN, (void*)m_handle, 0, 0);
             } // get
         } // Column
         /*!
@@ -497,7 +497,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5_Chunk.QP5Proc16(CK_GETOFFSET, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CK_GETOFFSET, (void*)m_handle, 0, 0);
             } // get
         } // Offset
         /*!
@@ -507,7 +507,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5_Chunk.QP5Proc16(CK_GETSIZE, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CK_GETSIZE, (void*)m_handle, 0, 0);
             } // get
         } // Size
         /*!
@@ -518,8 +518,8 @@ namespace Quest.QP5
             get
             {
                 return new MessageList(
-                    QP5_Chunk.QP5Proc16(QP5_CK_GETMESSAGECOUNT, (void*)m_handle, 0, 0), 
-                    QP5_Chunk.QP5Proc16(QP5_GETMYLIST, (void*)m_handle, 0, 0)
+                    QP5Module.QP5Proc16(QP5_CK_GETMESSAGECOUNT, (void*)m_handle, 0, 0), 
+                    QP5Module.QP5Proc16(QP5_GETMYLIST, (void*)m_handle, 0, 0)
                     ) { m_parentChunk = this };
             } // get
         } // Messages
@@ -530,7 +530,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5_Chunk.QP5Proc16(QP5_CK_GETMESSAGECOUNT, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(QP5_CK_GETMESSAGECOUNT, (void*)m_handle, 0, 0);
             } // get
         } // MessageCount
         /*!
@@ -540,7 +540,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (QP5_Chunk.QP5Proc16(QP5_CK_HASERRORMESSAGES, (void*)m_handle, 0, 0) != 0);
+                return (QP5Module.QP5Proc16(QP5_CK_HASERRORMESSAGES, (void*)m_handle, 0, 0) != 0);
             } // get
         } // HasErrorMessages
         /*!
@@ -550,7 +550,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (QP5_Chunk.QP5Proc16(IP_CANBEPARSED, (void*)m_handle, 0, 0) != 0);
+                return (QP5Module.QP5Proc16(IP_CANBEPARSED, (void*)m_handle, 0, 0) != 0);
             } // get
         } // CanBeParsed
         #endregion // Properties
@@ -563,7 +563,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5_Chunk.QP5Proc16(QP5_CK_GETPIECECOUNT, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(QP5_CK_GETPIECECOUNT, (void*)m_handle, 0, 0);
             } // get
         } // PieceCount
         /*!
@@ -589,7 +589,7 @@ namespace Quest.QP5
         {
             QP5S_PIECE * p;
 
-            p = (QP5S_PIECE *)QP5_Chunk.QP5Proc16(CK_SQLMATCHINGPIECES, (void*)m_handle, (int)piece.m_handle, (int)flags);
+            p = (QP5S_PIECE *)QP5Module.QP5Proc16(CK_SQLMATCHINGPIECES, (void*)m_handle, (int)piece.m_handle, (int)flags);
 
             // Check for sqlmatchingpieces error
             if (p != null)
@@ -613,7 +613,7 @@ namespace Quest.QP5
         {
             QP5S_PIECE * p;
 
-            p = (QP5S_PIECE *)QP5_Chunk.QP5Proc16(CK_SQLMATCHINGPIECES2, (void*)m_handle, (int)chunk.m_handle, (int)flags);
+            p = (QP5S_PIECE *)QP5Module.QP5Proc16(CK_SQLMATCHINGPIECES2, (void*)m_handle, (int)chunk.m_handle, (int)flags);
 
             // Check for sqlmatchingpieces error
             if (p != null)
@@ -635,7 +635,7 @@ namespace Quest.QP5
             void * h = (void *)this.m_handle;
             IntPtr t = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(text);
             ushort * regexpPattern = (ushort *)t.ToPointer();
-            p = QP5_Chunk.QP5Proc16(CK_SQLREGEXPMATCH, h, regexpPattern, (int)flags);
+            p = QP5Module.QP5Proc16(CK_SQLREGEXPMATCH, h, regexpPattern, (int)flags);
             Marshal.FreeHGlobal(t);
 
             // Check for sqlmatchingpieces error
@@ -657,7 +657,7 @@ namespace Quest.QP5
             void * h = (void *)this.m_handle;
             IntPtr t = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(text);
             ushort * regexpPattern = (ushort *)t.ToPointer();
-            u = QP5_Chunk.QP5Proc16(CK_SQLREGEXPMATCHSNIPPET, h, regexpPattern, (int)flags);
+            u = QP5Module.QP5Proc16(CK_SQLREGEXPMATCHSNIPPET, h, regexpPattern, (int)flags);
             Marshal.FreeHGlobal(t);
 
             // Check for sqlmatchingpieces error
@@ -679,7 +679,7 @@ namespace Quest.QP5
         public unsafe PiItem SelectSingleItem(XPathObj XPathObj)
         {
             XPathIter iter = new XPathIter(XPathObj, this);
-            return new PiItem(QP5_Chunk.QP5Proc16(PII_VALUEANY, (void*)iter.Handle, 0, 0), iter);
+            return new PiItem(QP5Module.QP5Proc16(PII_VALUEANY, (void*)iter.Handle, 0, 0), iter);
         } // SelectSingleItem
         /*!
          * @brief Selects a single item using a xpath.
@@ -689,7 +689,7 @@ namespace Quest.QP5
         public unsafe PiItem SelectSingleItem(String XPathExpr)
         {
             XPathIter iter = new XPathIter(XPathExpr, this);
-            return new PiItem(QP5_Chunk.QP5Proc16(PII_VALUEANY, (void*)iter.Handle, 0, 0), iter);
+            return new PiItem(QP5Module.QP5Proc16(PII_VALUEANY, (void*)iter.Handle, 0, 0), iter);
         } // SelectSingleItem
         /*!
          * @brief Selects a Pi item given an Xpath then returns its stringvalue.
@@ -701,7 +701,7 @@ namespace Quest.QP5
             void * h = (void *)this.m_handle;
             IntPtr t = Marshal.StringToHGlobalUni(XPathExpr);
             ushort * p = (ushort *)t.ToPointer();
-            p = (ushort *)QP5_Chunk.QP5Proc16(PI_XPATHVALUE, h, p, 0);
+            p = (ushort *)QP5Module.QP5Proc16(PI_XPATHVALUE, h, p, 0);
             Marshal.FreeHGlobal(t);
             String desc;
             if (p == (ushort *)-1)
@@ -804,7 +804,7 @@ namespace Quest.QP5
         public unsafe String GenericStringLongLong(int message, int param1, int param2)
         {
             void * h = (void *)this.m_handle;
-            ushort * p = (ushort *)QP5_Chunk.QP5Proc16(message, h, param1, param2);
+            ushort * p = (ushort *)QP5Module.QP5Proc16(message, h, param1, param2);
             String desc;
             if (p == (ushort *)-1)
             {
@@ -827,7 +827,7 @@ namespace Quest.QP5
          */
         public unsafe int GetOffsetInput2Formatted (int offset)
         {
-			return QP5_Chunk.QP5Proc16(QP5_CK_GETFORMATTEDOFFSET, (void*)this.m_handle, offset, 0);
+			return QP5Module.QP5Proc16(QP5_CK_GETFORMATTEDOFFSET, (void*)this.m_handle, offset, 0);
 		} // GetOffsetInput2Formatted
 
         /*!
@@ -837,7 +837,7 @@ namespace Quest.QP5
          */
         public unsafe int GetOffsetFormatted2Input (int offset)
         {
-			return QP5_Chunk.QP5Proc16(QP5_CK_GETINPUTOFFSET, (void*)this.m_handle, offset, 0);
+			return QP5Module.QP5Proc16(QP5_CK_GETINPUTOFFSET, (void*)this.m_handle, offset, 0);
 		} // GetOffsetFormatted2Input
 
         #endregion // Utility Operations
@@ -852,7 +852,7 @@ namespace Quest.QP5
                 QP5S_CHUNK * h = this.m_handle;
                 if (h != null)
                 {
-                    QP5_Chunk.QP5Proc16(QP5_CK_CONTFREE, (void*)h, 0, 0);
+                    QP5Module.QP5Proc16(QP5_CK_CONTFREE, (void*)h, 0, 0);
                     m_handle = null;
                 }
             }

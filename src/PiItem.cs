@@ -30,7 +30,7 @@ namespace Quest.QP5
             {
                 if (m_handle != null)
                 {
-                    return (PiItemValueType)Module1.QP5Proc16(5520, m_handle, 0, 0);
+                    return (PiItemValueType)QP5Module.QP5Proc16(5520, m_handle, 0, 0);
                 }
                 else
                 {
@@ -43,7 +43,7 @@ namespace Quest.QP5
         {
             if (m_handle != null)
             {
-                Module1.QP5Proc16(5195, m_handle, 0, 0);
+                QP5Module.QP5Proc16(5195, m_handle, 0, 0);
                 m_handle = null;
             }
         }
@@ -58,7 +58,7 @@ namespace Quest.QP5
                 }
 
                 void* x = m_handle;
-                ushort* pName = (ushort*)Module1.QP5Proc16(5521, x, 0, 0);
+                ushort* pName = (ushort*)QP5Module.QP5Proc16(5521, x, 0, 0);
                 if (pName == (ushort*)-1)
                 {
                     return "";
@@ -74,7 +74,7 @@ namespace Quest.QP5
             {
                 if (m_handle != null)
                 {
-                    return Module1.QP5Proc16(5522, m_handle, 0, 0);
+                    return QP5Module.QP5Proc16(5522, m_handle, 0, 0);
                 }
                 else
                 {
@@ -89,7 +89,7 @@ namespace Quest.QP5
             {
                 if (m_handle != null)
                 {
-                    return Module1.QP5Proc16(5280, m_handle, 0, 0);
+                    return QP5Module.QP5Proc16(5280, m_handle, 0, 0);
                 }
                 else
                 {
@@ -104,7 +104,7 @@ namespace Quest.QP5
             {
                 if (m_handle != null)
                 {
-                    return Module1.QP5Proc16(5281, m_handle, 0, 0);
+                    return QP5Module.QP5Proc16(5281, m_handle, 0, 0);
                 }
                 else
                 {
@@ -119,7 +119,7 @@ namespace Quest.QP5
             {
                 if (m_handle != null)
                 {
-                    return Module1.QP5Proc16(5282, m_handle, 0, 0);
+                    return QP5Module.QP5Proc16(5282, m_handle, 0, 0);
                 }
                 else
                 {
@@ -134,7 +134,7 @@ namespace Quest.QP5
             {
                 if (m_handle != null)
                 {
-                    return Module1.QP5Proc16(5283, m_handle, 0, 0);
+                    return QP5Module.QP5Proc16(5283, m_handle, 0, 0);
                 }
                 else
                 {
@@ -153,7 +153,7 @@ namespace Quest.QP5
                 }
 
                 void* x = m_handle;
-                ushort* pValue = (ushort*)Module1.QP5Proc16(5523, x, 0, 0);
+                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5523, x, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -173,7 +173,7 @@ namespace Quest.QP5
                 }
 
                 void* x = m_handle;
-                ushort* pValue = (ushort*)Module1.QP5Proc16(5284, x, 0, 0);
+                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5284, x, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -193,7 +193,7 @@ namespace Quest.QP5
                 }
 
                 void* x = m_handle;
-                ushort* pValue = (ushort*)Module1.QP5Proc16(5240, x, 0, 0);
+                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5240, x, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -206,7 +206,7 @@ namespace Quest.QP5
         public unsafe XmlDocument ParseInfo()
         {
             void* x = m_handle;
-            ushort* pInfo = (ushort*)Module1.QP5Proc16(5285, x, 0, 0);
+            ushort* pInfo = (ushort*)QP5Module.QP5Proc16(5285, x, 0, 0);
             string myInfoObj;
             if (pInfo == (ushort*)-1)
             {
@@ -229,7 +229,7 @@ namespace Quest.QP5
         public unsafe string ParseInfoAsString()
         {
             void* x = m_handle;
-            ushort* pInfo = (ushort*)Module1.QP5Proc16(5285, x, 0, 0);
+            ushort* pInfo = (ushort*)QP5Module.QP5Proc16(5285, x, 0, 0);
             string myInfoObj;
             if (pInfo == (ushort*)-1)
             {
@@ -248,7 +248,7 @@ namespace Quest.QP5
             void* x = m_handle;
             IntPtr atn = Marshal.StringToHGlobalUni(attrName);
             ushort* patn = (ushort*)atn.ToPointer();
-            QP5S_PI_ITEM* ph = (QP5S_PI_ITEM*)Module1.QP5Proc16(5223, x, patn, 0);
+            QP5S_PI_ITEM* ph = (QP5S_PI_ITEM*)QP5Module.QP5Proc16(5223, x, patn, 0);
             Marshal.FreeHGlobal(atn);
             return new PiItem(ph, this.m_parentXPathIter);
         }
@@ -258,7 +258,7 @@ namespace Quest.QP5
             void* x = m_handle;
             IntPtr atn = Marshal.StringToHGlobalUni(attrName);
             ushort* patn = (ushort*)atn.ToPointer();
-            ushort* pValue = (ushort*)Module1.QP5Proc16(5256, x, patn, 0);
+            ushort* pValue = (ushort*)QP5Module.QP5Proc16(5256, x, patn, 0);
             Marshal.FreeHGlobal(atn);
             if (pValue == (ushort*)-1)
             {
@@ -271,13 +271,13 @@ namespace Quest.QP5
         unsafe public PiItem SelectSingleItem(XPathObj XPathObj)
         {
             XPathIter xpath = new XPathIter(XPathObj, this);
-            return new PiItem(Module1.QP5Proc16(5197, xpath.Handle, 0, 0), xpath);
+            return new PiItem(QP5Module.QP5Proc16(5197, xpath.Handle, 0, 0), xpath);
         }
 
         unsafe public PiItem SelectSingleItem(string XPathExpr)
         {
             XPathIter xpath = new XPathIter(XPathExpr, this);
-            return new PiItem(Module1.QP5Proc16(5197, xpath.Handle, 0, 0), xpath);
+            return new PiItem(QP5Module.QP5Proc16(5197, xpath.Handle, 0, 0), xpath);
         }
 
         public PiItemList SelectItems(XPathObj XPathObj)
@@ -326,7 +326,7 @@ namespace Quest.QP5
                 {
                     // Release the handle, for example call QP5 to release it in
                     // native code.
-                    Module1.QP5Proc16(5195, m_handle, 0, 0);
+                    QP5Module.QP5Proc16(5195, m_handle, 0, 0);
 
                     // Set our handle to null to avoid a double release
                     m_handle = null;
@@ -403,11 +403,11 @@ namespace Quest.QP5
             QP5S_PI_ITEM* piHandle;
             if (m_currentPiItem == null)
             {
-                piHandle = (QP5S_PI_ITEM*)Module1.QP5Proc16(5197, m_parentXPathIter.Handle, 0, 0);
+                piHandle = (QP5S_PI_ITEM*)QP5Module.QP5Proc16(5197, m_parentXPathIter.Handle, 0, 0);
             }
             else
             {
-                piHandle = (QP5S_PI_ITEM*)Module1.QP5Proc16(5198, m_parentXPathIter.Handle, 0, 0);
+                piHandle = (QP5S_PI_ITEM*)QP5Module.QP5Proc16(5198, m_parentXPathIter.Handle, 0, 0);
             }
             if (piHandle != null)
             {

@@ -45,8 +45,4 @@ namespace Quest.QP5
             return Proc(message, (void*)handle, (IntPtr)param1, param2);
         }
     }
-
-    // The other names the files call QP5Module by.
-    internal class Module1 : QP5Module { }
-    internal class QP5_Chunk : QP5Module { }
 }

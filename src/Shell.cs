@@ -16,48 +16,48 @@ namespace Quest.QP5
 		{
 			get
 			{
-				return (QP5.Language)Module1.QP5Proc16(5139, unchecked((int)this.m_handle), 0, 0);
+				return (QP5.Language)QP5Module.QP5Proc16(5139, unchecked((int)this.m_handle), 0, 0);
 			}
 		}
 		unsafe public void SetProductExtensions(Quest.QP5.ProductExtensions flags)
 		{
-			Module1.QP5Proc16(5030, 0, unchecked((int)flags), 0);
+			QP5Module.QP5Proc16(5030, 0, unchecked((int)flags), 0);
 		}
 		unsafe public Quest.QP5.ParseInfoVersion HighestShellParseInfoVersion
 		{
 			get
 			{
-				return (QP5.ParseInfoVersion)Module1.QP5Proc16(5177, unchecked((int)this.m_handle), 0, 0);
+				return (QP5.ParseInfoVersion)QP5Module.QP5Proc16(5177, unchecked((int)this.m_handle), 0, 0);
 			}
 		}
 		unsafe public static Quest.QP5.ParseInfoVersion HighestParseInfoVersion
 		{
 			get
 			{
-				return (QP5.ParseInfoVersion)Module1.QP5Proc16(5122, 0, 0, 0);
+				return (QP5.ParseInfoVersion)QP5Module.QP5Proc16(5122, 0, 0, 0);
 			}
 		}
 		[return: MarshalAs(UnmanagedType.U1)]
 		unsafe public bool SetParseInfoVersion(Quest.QP5.ParseInfoVersion version)
 		{
-			return Module1.QP5Proc16(5121, unchecked((int)this.m_handle), unchecked((int)version), 0) != 0;
+			return QP5Module.QP5Proc16(5121, unchecked((int)this.m_handle), unchecked((int)version), 0) != 0;
 		}
 		unsafe public static Quest.QP5.Formatter GetBuiltinFormatter()
 		{
-			return new QP5.Formatter(Module1.QP5Proc16(5051, 0, 0, 0));
+			return new QP5.Formatter(QP5Module.QP5Proc16(5051, 0, 0, 0));
 		}
 		unsafe public static void LoadFormatOptionsFile(string filename)
 		{
-			int formatter = Module1.QP5Proc16(5051, 0, 0, 0);
+			int formatter = QP5Module.QP5Proc16(5051, 0, 0, 0);
 			IntPtr intPtr = Marshal.StringToHGlobalUni(filename);
-			Module1.QP5Proc16(5052, formatter, intPtr.ToPointer(), 0);
+			QP5Module.QP5Proc16(5052, formatter, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		unsafe public string ChunkTerminator
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5107, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5107, unchecked((int)this.m_handle), 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -74,7 +74,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5104, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5104, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -83,12 +83,12 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return Module1.QP5Proc16(5137, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5137, unchecked((int)this.m_handle), 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				Module1.QP5Proc16(5134, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5134, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
 			}
 		}
 		unsafe public bool KeepAllWhitespaceInChunkText
@@ -96,12 +96,12 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return Module1.QP5Proc16(5185, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5185, unchecked((int)this.m_handle), 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				Module1.QP5Proc16(5184, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5184, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
 			}
 		}
 		unsafe public bool MySqlAnsiQuotes
@@ -109,29 +109,29 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return Module1.QP5Proc16(5157, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5157, unchecked((int)this.m_handle), 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				Module1.QP5Proc16(5154, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5154, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
 			}
 		}
 		unsafe public static void IndentXml([MarshalAs(UnmanagedType.U1)] bool on_off)
 		{
-			Module1.QP5Proc16(5056, 0, (!on_off) ? 0 : 1, 0);
+			QP5Module.QP5Proc16(5056, 0, (!on_off) ? 0 : 1, 0);
 		}
 		unsafe public bool DecimalPointIsComma
 		{
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return Module1.QP5Proc16(5108, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5108, unchecked((int)this.m_handle), 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				Module1.QP5Proc16(5105, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5105, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
 			}
 		}
 		unsafe public bool BatchChunkTypeIsBatch
@@ -139,12 +139,12 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return Module1.QP5Proc16(5136, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5136, unchecked((int)this.m_handle), 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				Module1.QP5Proc16(5133, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5133, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
 			}
 		}
 		unsafe public bool BatchChunkTypeIsTopItem
@@ -152,19 +152,19 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return Module1.QP5Proc16(5103, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5103, unchecked((int)this.m_handle), 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				Module1.QP5Proc16(5102, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5102, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
 			}
 		}
 		unsafe public string StringDelimiter
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5109, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5109, unchecked((int)this.m_handle), 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -181,7 +181,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5106, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5106, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -189,7 +189,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5111, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5111, unchecked((int)this.m_handle), 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -206,7 +206,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5110, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5110, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -214,7 +214,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5148, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5148, unchecked((int)this.m_handle), 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -231,7 +231,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5158, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5158, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -239,7 +239,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5149, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5149, unchecked((int)this.m_handle), 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -256,7 +256,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5159, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5159, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -264,7 +264,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5169, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5169, unchecked((int)this.m_handle), 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -281,7 +281,7 @@ namespace Quest.QP5
 			{
 				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				Module1.QP5Proc16(5168, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5168, handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -289,7 +289,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int* ids = (int*)Module1.QP5Proc16(5165, unchecked((int)this.m_handle), 0, 0);
+				int* ids = (int*)QP5Module.QP5Proc16(5165, unchecked((int)this.m_handle), 0, 0);
 				int i = 0;
 				if (*ids != 0)
 				{
@@ -299,7 +299,7 @@ namespace Quest.QP5
 					}
 					while (ids[i] != 0);
 				}
-				int num2 = Module1.QP5Proc16(5166, unchecked((int)this.m_handle), 0, 0);
+				int num2 = QP5Module.QP5Proc16(5166, unchecked((int)this.m_handle), 0, 0);
 				string text;
 				if (num2 == -1)
 				{
@@ -333,7 +333,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int* ids = (int*)Module1.QP5Proc16(5165, unchecked((int)this.m_handle), 0, 0);
+				int* ids = (int*)QP5Module.QP5Proc16(5165, unchecked((int)this.m_handle), 0, 0);
 				int i = 0;
 				if (*ids != 0)
 				{
@@ -343,7 +343,7 @@ namespace Quest.QP5
 					}
 					while (ids[i] != 0);
 				}
-				int num2 = Module1.QP5Proc16(5167, unchecked((int)this.m_handle), 0, 0);
+				int num2 = QP5Module.QP5Proc16(5167, unchecked((int)this.m_handle), 0, 0);
 				string text;
 				if (num2 == -1)
 				{
@@ -377,7 +377,7 @@ namespace Quest.QP5
 		{
 			string fullName = file.FullName;
 			IntPtr intPtr = Marshal.StringToHGlobalUni(fullName);
-			int num = Module1.QP5Proc16(5119, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5119, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			Quest.QP5.ChunkList result;
 			if (num == 0)
@@ -394,7 +394,7 @@ namespace Quest.QP5
 		unsafe public Quest.QP5.ChunkList Chunks(string text, Quest.QP5.ParseInfoVersion piVersion, Quest.QP5.ParseInfoFlag piFlags)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			Quest.QP5.ChunkList result;
 			if (num == 0)
@@ -404,8 +404,8 @@ namespace Quest.QP5
 			else
 			{
 				GC.AddMemoryPressure((long)QP5.ChunkList.m_memory_pressure);
-				Module1.QP5Proc16(5221, num, unchecked((int)piVersion), 0);
-				Module1.QP5Proc16(5262, num, unchecked((int)piFlags), 0);
+				QP5Module.QP5Proc16(5221, num, unchecked((int)piVersion), 0);
+				QP5Module.QP5Proc16(5262, num, unchecked((int)piFlags), 0);
 				result = new QP5.ChunkList(num);
 			}
 			return result;
@@ -413,7 +413,7 @@ namespace Quest.QP5
 		unsafe public Quest.QP5.ChunkList Chunks(string text, Quest.QP5.ParseInfoVersion piVersion)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			Quest.QP5.ChunkList result;
 			if (num == 0)
@@ -423,7 +423,7 @@ namespace Quest.QP5
 			else
 			{
 				GC.AddMemoryPressure((long)QP5.ChunkList.m_memory_pressure);
-				Module1.QP5Proc16(5221, num, unchecked((int)piVersion), 0);
+				QP5Module.QP5Proc16(5221, num, unchecked((int)piVersion), 0);
 				result = new QP5.ChunkList(num);
 			}
 			return result;
@@ -431,7 +431,7 @@ namespace Quest.QP5
 		unsafe public Quest.QP5.ChunkList Chunks(string text)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = Module1.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			Quest.QP5.ChunkList result;
 			if (num == 0)
@@ -447,7 +447,7 @@ namespace Quest.QP5
 		}
 		unsafe public static void Init(int license_code)
 		{
-			Module1.QP5Proc16(5001, 0, license_code, 0);
+			QP5Module.QP5Proc16(5001, 0, license_code, 0);
 			if (!QP5.Shell.m_have_memory_pressure)
 			{
 				QP5.Shell.m_have_memory_pressure = true;
@@ -456,7 +456,7 @@ namespace Quest.QP5
 		}
 		unsafe public static void Init()
 		{
-			Module1.QP5Proc16(5001, 0, 0, 0);
+			QP5Module.QP5Proc16(5001, 0, 0, 0);
 			if (!QP5.Shell.m_have_memory_pressure)
 			{
 				QP5.Shell.m_have_memory_pressure = true;
@@ -465,7 +465,7 @@ namespace Quest.QP5
 		}
 		unsafe public static void Cleanup()
 		{
-			Module1.QP5Proc16(5099, 0, 0, 0);
+			QP5Module.QP5Proc16(5099, 0, 0, 0);
 			if (QP5.Shell.m_have_memory_pressure)
 			{
 				QP5.Shell.m_have_memory_pressure = false;
@@ -475,12 +475,12 @@ namespace Quest.QP5
 		unsafe public static void RuntimeCheck(string logfile_path, [MarshalAs(UnmanagedType.U1)] bool on_off)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(logfile_path);
-			Module1.QP5Proc16(5021, 0, intPtr.ToPointer(), (!on_off) ? 0 : 1);
+			QP5Module.QP5Proc16(5021, 0, intPtr.ToPointer(), (!on_off) ? 0 : 1);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		unsafe public static string RuntimeProbe()
 		{
-			int num = Module1.QP5Proc16(5020, 0, 0, 0);
+			int num = QP5Module.QP5Proc16(5020, 0, 0, 0);
 			string result;
 			if (num == -1)
 			{
@@ -495,12 +495,12 @@ namespace Quest.QP5
 		}
 		unsafe public void SetLanguageExtensions(Quest.QP5.LanguageExtensions flags)
 		{
-			Module1.QP5Proc16(5138, unchecked((int)this.m_handle), unchecked((int)flags), 0);
+			QP5Module.QP5Proc16(5138, unchecked((int)this.m_handle), unchecked((int)flags), 0);
 		}
 		unsafe public static void Trace(string logfile_path, [MarshalAs(UnmanagedType.U1)] bool on_off)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(logfile_path);
-			Module1.QP5Proc16(5008, 0, intPtr.ToPointer(), (!on_off) ? 0 : 1);
+			QP5Module.QP5Proc16(5008, 0, intPtr.ToPointer(), (!on_off) ? 0 : 1);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		public static void TruncateTracefile()
@@ -509,21 +509,21 @@ namespace Quest.QP5
 		unsafe public static void TraceMark(string mark)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(mark);
-			Module1.QP5Proc16(5009, 0, intPtr.ToPointer(), 0);
+			QP5Module.QP5Proc16(5009, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		unsafe public static int Time
 		{
 			get
 			{
-				return Module1.QP5Proc16(5002, 0, 0, 0);
+				return QP5Module.QP5Proc16(5002, 0, 0, 0);
 			}
 		}
 		unsafe public static string ProductVersion
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5003, 0, 0, 0);
+				int num = QP5Module.QP5Proc16(5003, 0, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -541,7 +541,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5004, 0, 0, 0);
+				int num = QP5Module.QP5Proc16(5004, 0, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -565,13 +565,13 @@ namespace Quest.QP5
 		unsafe public static int GetChunkTypeIdByString(string s)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(s);
-			int result = Module1.QP5Proc16(5065, 0, intPtr.ToPointer(), 0);
+			int result = QP5Module.QP5Proc16(5065, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			return result;
 		}
 		unsafe public static string GetChunkTypeStringById(int id)
 		{
-			int num = Module1.QP5Proc16(5064, 0, id, 0);
+			int num = QP5Module.QP5Proc16(5064, 0, id, 0);
 			string result;
 			if (num == -1)
 			{
@@ -586,7 +586,7 @@ namespace Quest.QP5
 		}
 		unsafe public static string GetChunkTypeFriendlyStringById(int id)
 		{
-			int num = Module1.QP5Proc16(5063, 0, id, 0);
+			int num = QP5Module.QP5Proc16(5063, 0, id, 0);
 			string result;
 			if (num == -1)
 			{
@@ -602,13 +602,13 @@ namespace Quest.QP5
 		unsafe public static Quest.QP5.Language GetLanguageIdByString(string s)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(s);
-			int num = Module1.QP5Proc16(5023, 0, intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5023, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			return (QP5.Language)num;
 		}
 		unsafe public static string GetLanguageStringById(Quest.QP5.Language id)
 		{
-			int num = Module1.QP5Proc16(5024, 0, unchecked((int)id), 0);
+			int num = QP5Module.QP5Proc16(5024, 0, unchecked((int)id), 0);
 			string result;
 			if (num == -1)
 			{
@@ -624,7 +624,7 @@ namespace Quest.QP5
 		unsafe public string BuildSqlFromXml(string xml_snippet)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(xml_snippet);
-			int num = Module1.QP5Proc16(5124, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5124, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			string result;
 			if (num == -1)
@@ -641,7 +641,7 @@ namespace Quest.QP5
 		unsafe public string TagSql(string SQL_text, Quest.QP5.SqlTaggingStyle setting)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(SQL_text);
-			int num = Module1.QP5Proc16(5524, unchecked((int)this.m_handle), intPtr.ToPointer(), unchecked((int)setting));
+			int num = QP5Module.QP5Proc16(5524, unchecked((int)this.m_handle), intPtr.ToPointer(), unchecked((int)setting));
 			Marshal.FreeHGlobal(intPtr);
 			string result;
 			if (num == -1)
@@ -662,38 +662,38 @@ namespace Quest.QP5
 		unsafe public static Quest.QP5.Formatter FormatterExperimental(int message, string param1, int param2)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(param1);
-			int num = Module1.QP5Proc16(message, 0, intPtr.ToPointer(), param2);
+			int num = QP5Module.QP5Proc16(message, 0, intPtr.ToPointer(), param2);
 			Marshal.FreeHGlobal(intPtr);
 			return new QP5.Formatter(num);
 		}
 		unsafe public static void Experimental(int message, int param1, int param2)
 		{
-			Module1.QP5Proc16(message, 0, param1, param2);
+			QP5Module.QP5Proc16(message, 0, param1, param2);
 		}
 		unsafe public static void SetSystemMessageCallback(QP5.SystemMessageCallbackDelegate callback)
 		{
 			IntPtr functionPointerForDelegate = Marshal.GetFunctionPointerForDelegate(callback);
-			Module1.QP5Proc16(5046, 0, functionPointerForDelegate.ToPointer(), 3);
+			QP5Module.QP5Proc16(5046, 0, functionPointerForDelegate.ToPointer(), 3);
 			QP5.Shell.m_systemMessageCallback = callback;
 		}
 		unsafe public static void ResetSystemMessageCallback()
 		{
-			Module1.QP5Proc16(5046, 0, 0, 0);
+			QP5Module.QP5Proc16(5046, 0, 0, 0);
 		}
 		unsafe public static void GenerateTestSystemMessage(int action)
 		{
-			Module1.QP5Proc16(5045, 0, action, 0);
+			QP5Module.QP5Proc16(5045, 0, action, 0);
 		}
 		unsafe public static int GetParseInfoFlagsUsedWithXPathExpr(string XPath_expr)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(XPath_expr);
-			int result = Module1.QP5Proc16(5360, 0, intPtr.ToPointer(), 0);
+			int result = QP5Module.QP5Proc16(5360, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			return result;
 		}
 		unsafe public string GetParseInfoFlagsAsString(Quest.QP5.ParseInfoFlag flags)
 		{
-			int num = Module1.QP5Proc16(5350, unchecked((int)this.m_handle), unchecked((int)flags), 0);
+			int num = QP5Module.QP5Proc16(5350, unchecked((int)this.m_handle), unchecked((int)flags), 0);
 			string result;
 			if (num == -1)
 			{
@@ -708,7 +708,7 @@ namespace Quest.QP5
 		}
 		unsafe public string GetKeywordList(Quest.QP5.KeywordListStyle style)
 		{
-			int num = Module1.QP5Proc16(5164, unchecked((int)this.m_handle), unchecked((int)style), 0);
+			int num = QP5Module.QP5Proc16(5164, unchecked((int)this.m_handle), unchecked((int)style), 0);
 			string result;
 			if (num == -1)
 			{
@@ -726,7 +726,7 @@ namespace Quest.QP5
 			QP5S_SHELL* ptr = this.m_handle;
 			if (ptr != null)
 			{
-				Module1.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
+				QP5Module.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
 				this.m_handle = null;
 			}
 		}
@@ -738,7 +738,7 @@ namespace Quest.QP5
 				QP5S_SHELL* ptr = this.m_handle;
 				if (ptr != null)
 				{
-					Module1.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
+					QP5Module.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
 					this.m_handle = null;
 				}
 			}
@@ -752,7 +752,7 @@ namespace Quest.QP5
 			QP5S_SHELL* ptr = this.m_handle;
 			if (ptr != null)
 			{
-				Module1.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
+				QP5Module.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
 				this.m_handle = null;
 			}
 		}
@@ -779,7 +779,7 @@ namespace Quest.QP5
 				QP5.Shell.m_have_memory_pressure = true;
 				GC.AddMemoryPressure((long)QP5.Shell.m_qp5_memory_pressure);
 			}
-			this.m_handle = (QP5S_SHELL*)Module1.QP5Proc16(5005, 0, unchecked((int)language), 0);
+			this.m_handle = (QP5S_SHELL*)QP5Module.QP5Proc16(5005, 0, unchecked((int)language), 0);
 		}
 		private unsafe QP5S_SHELL* m_handle;
 		private static bool m_have_memory_pressure = false;
@@ -831,7 +831,7 @@ namespace Quest.QP5
 			else
 			{
 				QP5S_PIECE* handle = currentPiece.m_handle;
-				int num = Module1.QP5Proc16(5379, unchecked((int)handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5379, unchecked((int)handle), 0, 0);
 				if (num != 0)
 				{
 					this.m_currentPiece = new QP5.Piece(num, this.m_parentChunk);
@@ -880,7 +880,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = Module1.QP5Proc16(5795, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5795, unchecked((int)this.m_handle), 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -898,28 +898,28 @@ namespace Quest.QP5
 		{
 			get
 			{
-				return Module1.QP5Proc16(5791, unchecked((int)this.m_handle), 0, 0);
+				return QP5Module.QP5Proc16(5791, unchecked((int)this.m_handle), 0, 0);
 			}
 		}
 		unsafe public int Column
 		{
 			get
 			{
-				return Module1.QP5Proc16(5792, unchecked((int)this.m_handle), 0, 0);
+				return QP5Module.QP5Proc16(5792, unchecked((int)this.m_handle), 0, 0);
 			}
 		}
 		unsafe public int Offset
 		{
 			get
 			{
-				return Module1.QP5Proc16(5793, unchecked((int)this.m_handle), 0, 0);
+				return QP5Module.QP5Proc16(5793, unchecked((int)this.m_handle), 0, 0);
 			}
 		}
 		unsafe public int Size
 		{
 			get
 			{
-				return Module1.QP5Proc16(5794, unchecked((int)this.m_handle), 0, 0);
+				return QP5Module.QP5Proc16(5794, unchecked((int)this.m_handle), 0, 0);
 			}
 		}
 		unsafe public QP5S_SNIPPET* Handle

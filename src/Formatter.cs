@@ -107,13 +107,10 @@ namespace Quest.QP5
         {
             get
             {
-                int metadata_list = QP5Module.QP5Proc16(5451, m_handle, 0, 0);
+                int message_count = QP5Module.QP5Proc16(5451, m_handle, 0, 0);
                 int list_handle = QP5Module.QP5Proc16(5450, m_handle, 0, 0);
 
-                MessageList watItr;
-                watItr = new MessageList(metadata_list, list_handle);
-
-                return watItr;
+                return new MessageList(message_count, list_handle);
             }
         }
 
@@ -161,9 +158,9 @@ namespace Quest.QP5
             ushort* param;
             System.IntPtr pStr = Marshal.StringToHGlobalUni(param1);
             param = (ushort*)pStr.ToPointer();
-            int m_handle = QP5Module.QP5Proc16(message, this.m_handle, param, param2);
+            int handle = QP5Module.QP5Proc16(message, this.m_handle, param, param2);
             Marshal.FreeHGlobal(pStr);
-            return new Formatter((QP5S_FORMATTER*)m_handle); // note possible null 
+            return new Formatter(handle); // note possible null 
         }
 
 

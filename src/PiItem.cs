@@ -57,8 +57,7 @@ namespace Quest.QP5
                     return "";
                 }
 
-                void* x = m_handle;
-                ushort* pName = (ushort*)QP5Module.QP5Proc16(5521, x, 0, 0);
+                ushort* pName = (ushort*)QP5Module.QP5Proc16(5521, m_handle, 0, 0);
                 if (pName == (ushort*)-1)
                 {
                     return "";
@@ -152,8 +151,7 @@ namespace Quest.QP5
                     return "";
                 }
 
-                void* x = m_handle;
-                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5523, x, 0, 0);
+                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5523, m_handle, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -172,8 +170,7 @@ namespace Quest.QP5
                     return "";
                 }
 
-                void* x = m_handle;
-                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5284, x, 0, 0);
+                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5284, m_handle, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -192,8 +189,7 @@ namespace Quest.QP5
                     return "";
                 }
 
-                void* x = m_handle;
-                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5240, x, 0, 0);
+                ushort* pValue = (ushort*)QP5Module.QP5Proc16(5240, m_handle, 0, 0);
                 if (pValue == (ushort*)-1)
                 {
                     return "";
@@ -205,8 +201,7 @@ namespace Quest.QP5
 
         public unsafe XmlDocument ParseInfo()
         {
-            void* x = m_handle;
-            ushort* pInfo = (ushort*)QP5Module.QP5Proc16(5285, x, 0, 0);
+            ushort* pInfo = (ushort*)QP5Module.QP5Proc16(5285, m_handle, 0, 0);
             string myInfoObj;
             if (pInfo == (ushort*)-1)
             {
@@ -228,8 +223,7 @@ namespace Quest.QP5
 
         public unsafe string ParseInfoAsString()
         {
-            void* x = m_handle;
-            ushort* pInfo = (ushort*)QP5Module.QP5Proc16(5285, x, 0, 0);
+            ushort* pInfo = (ushort*)QP5Module.QP5Proc16(5285, m_handle, 0, 0);
             string myInfoObj;
             if (pInfo == (ushort*)-1)
             {
@@ -245,20 +239,18 @@ namespace Quest.QP5
 
         unsafe public PiItem GetAttribute(string attrName)
         {
-            void* x = m_handle;
             IntPtr atn = Marshal.StringToHGlobalUni(attrName);
             ushort* patn = (ushort*)atn.ToPointer();
-            QP5S_PI_ITEM* ph = (QP5S_PI_ITEM*)QP5Module.QP5Proc16(5223, x, patn, 0);
+            QP5S_PI_ITEM* ph = (QP5S_PI_ITEM*)QP5Module.QP5Proc16(5223, m_handle, patn, 0);
             Marshal.FreeHGlobal(atn);
             return new PiItem(ph, this.m_parentXPathIter);
         }
 
         public unsafe string GetAttributeValue(string attrName)
         {
-            void* x = m_handle;
             IntPtr atn = Marshal.StringToHGlobalUni(attrName);
             ushort* patn = (ushort*)atn.ToPointer();
-            ushort* pValue = (ushort*)QP5Module.QP5Proc16(5256, x, patn, 0);
+            ushort* pValue = (ushort*)QP5Module.QP5Proc16(5256, m_handle, patn, 0);
             Marshal.FreeHGlobal(atn);
             if (pValue == (ushort*)-1)
             {

@@ -290,41 +290,41 @@ namespace Quest.QP5
 			get
 			{
 				int* ids = (int*)QP5Module.QP5Proc16(5165, unchecked((int)this.m_handle), 0, 0);
-				int i = 0;
+				int count = 0;
 				if (*ids != 0)
 				{
 					do
 					{
-						i++;
+						count++;
 					}
-					while (ids[i] != 0);
+					while (ids[count] != 0);
 				}
-				int num2 = QP5Module.QP5Proc16(5166, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5166, unchecked((int)this.m_handle), 0, 0);
 				string text;
-				if (num2 == -1)
+				if (num == -1)
 				{
 					text = "";
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num2);
+					IntPtr ptr = new IntPtr((void*)num);
 					text = Marshal.PtrToStringUni(ptr);
 				}
-				string[] array = text.Split(Convert.ToChar(10));
-				if (array.Length != i)
+				string[] names = text.Split(Convert.ToChar(10));
+				if (names.Length != count)
 				{
 					throw new ArgumentOutOfRangeException("Chunktype ID and name lists have different length");
 				}
-				Dictionary<Quest.QP5.ChunkTypes, string> dictionary = new Dictionary<Quest.QP5.ChunkTypes, string>(i);
-				int num3 = 0;
-				if (0 < i)
+				Dictionary<Quest.QP5.ChunkTypes, string> dictionary = new Dictionary<Quest.QP5.ChunkTypes, string>(count);
+				int index = 0;
+				if (0 < count)
 				{
 					do
 					{
-						dictionary.Add((QP5.ChunkTypes)ids[num3], array[num3]);
-						num3++;
+						dictionary.Add((QP5.ChunkTypes)ids[index], names[index]);
+						index++;
 					}
-					while (num3 < i);
+					while (index < count);
 				}
 				return dictionary;
 			}
@@ -334,41 +334,41 @@ namespace Quest.QP5
 			get
 			{
 				int* ids = (int*)QP5Module.QP5Proc16(5165, unchecked((int)this.m_handle), 0, 0);
-				int i = 0;
+				int count = 0;
 				if (*ids != 0)
 				{
 					do
 					{
-						i++;
+						count++;
 					}
-					while (ids[i] != 0);
+					while (ids[count] != 0);
 				}
-				int num2 = QP5Module.QP5Proc16(5167, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5167, unchecked((int)this.m_handle), 0, 0);
 				string text;
-				if (num2 == -1)
+				if (num == -1)
 				{
 					text = "";
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num2);
+					IntPtr ptr = new IntPtr((void*)num);
 					text = Marshal.PtrToStringUni(ptr);
 				}
-				string[] array = text.Split(Convert.ToChar(10));
-				if (array.Length != i)
+				string[] names = text.Split(Convert.ToChar(10));
+				if (names.Length != count)
 				{
 					throw new ArgumentOutOfRangeException("Chunktype ID and name lists have different length");
 				}
-				Dictionary<Quest.QP5.ChunkTypes, string> dictionary = new Dictionary<Quest.QP5.ChunkTypes, string>(i);
-				int num3 = 0;
-				if (0 < i)
+				Dictionary<Quest.QP5.ChunkTypes, string> dictionary = new Dictionary<Quest.QP5.ChunkTypes, string>(count);
+				int index = 0;
+				if (0 < count)
 				{
 					do
 					{
-						dictionary.Add((QP5.ChunkTypes)ids[num3], array[num3]);
-						num3++;
+						dictionary.Add((QP5.ChunkTypes)ids[index], names[index]);
+						index++;
 					}
-					while (num3 < i);
+					while (index < count);
 				}
 				return dictionary;
 			}

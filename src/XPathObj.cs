@@ -92,13 +92,10 @@ namespace Quest.QP5
         {
             get
             {
-                int metadata_list = QP5Module.QP5Proc16(5905, m_handle, 0, 0);
+                int message_count = QP5Module.QP5Proc16(5905, m_handle, 0, 0);
                 int list_handle = QP5Module.QP5Proc16(5902, m_handle, 0, 0);
 
-                MessageList watItr;
-                watItr = new MessageList(metadata_list, list_handle);
-
-                return watItr;
+                return new MessageList(message_count, list_handle);
             }
         }
 
@@ -165,8 +162,7 @@ namespace Quest.QP5
         public unsafe XPathIter(XPathObj parent, Piece piece)
         {
             m_parentChunk = piece.m_parentChunk;
-            QP5S_PIECE* pmz = piece.m_handle;
-            m_handle = (QP5S_XPATHITER*)QP5Module.QP5Proc16(5087, pmz, parent.XPathObject, 0);
+            m_handle = (QP5S_XPATHITER*)QP5Module.QP5Proc16(5087, piece.m_handle, parent.XPathObject, 0);
             System.GC.AddMemoryPressure(m_memory_pressure);
         }
 
@@ -197,10 +193,9 @@ namespace Quest.QP5
             m_parentChunk = piece.m_parentChunk;
             int itr_handle;
             ushort* param;
-            QP5S_PIECE* pze = piece.m_handle;
             IntPtr pStr = Marshal.StringToHGlobalUni(XPathExpr);
             param = (ushort*)pStr.ToPointer();
-            itr_handle = QP5Module.QP5Proc16(5226, pze, param, 0);
+            itr_handle = QP5Module.QP5Proc16(5226, piece.m_handle, param, 0);
             Marshal.FreeHGlobal(pStr);
             m_handle = (QP5S_XPATHITER*)itr_handle;
             System.GC.AddMemoryPressure(m_memory_pressure);
@@ -250,13 +245,10 @@ namespace Quest.QP5
         {
             get
             {
-                int metadata_list = QP5Module.QP5Proc16(5907, m_handle, 0, 0);
+                int message_count = QP5Module.QP5Proc16(5907, m_handle, 0, 0);
                 int list_handle = QP5Module.QP5Proc16(5207, m_handle, 0, 0);
 
-                MessageList watItr;
-                watItr = new MessageList(metadata_list, list_handle);
-
-                return watItr;
+                return new MessageList(message_count, list_handle);
             }
         }
 

@@ -73,7 +73,7 @@ namespace Quest.QP5
          */
         public unsafe bool Parse()
         {
-            return QP5Module.QP5Proc16(QP5_CK_PARSE, (void*)m_handle, 0, 0) != 0;
+            return QP5Module.QP5Proc16(QP5_CK_PARSE, m_handle, 0, 0) != 0;
         }
         /*!
          * @brief Sets the ParseInfo format version.
@@ -88,11 +88,11 @@ namespace Quest.QP5
         {
             get
             {
-                return (ParseInfoVersion) QP5Module.QP5Proc16(QP5_CK_GETPIOPTIONS, (void*)m_handle, 0, 0);
+                return (ParseInfoVersion) QP5Module.QP5Proc16(QP5_CK_GETPIOPTIONS, m_handle, 0, 0);
             } // get
             set
             {
-                QP5Module.QP5Proc16(QP5_CK_SETPIOPTIONS, (void*)m_handle, (int)value, 0);
+                QP5Module.QP5Proc16(QP5_CK_SETPIOPTIONS, m_handle, (int)value, 0);
             } // set
         } // ParseInfoVersion (property)
         /*!
@@ -107,7 +107,7 @@ namespace Quest.QP5
          */
         public unsafe bool SetParseInfoVersion(ParseInfoVersion version)
         {
-            return QP5Module.QP5Proc16(QP5_CK_SETPIOPTIONS, (void*)m_handle, (int)version, 0) != 0;
+            return QP5Module.QP5Proc16(QP5_CK_SETPIOPTIONS, m_handle, (int)version, 0) != 0;
         } // SetParseInfoVersion
         /*!
          * @brief Retrieves ParseInfo associated with this chunk.
@@ -117,8 +117,7 @@ namespace Quest.QP5
         public virtual unsafe XmlDocument ParseInfo(ParseInfoFlag flags)
         {
             String piString;
-            void * h = (void *)m_handle;
-            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETPIOUT, h , (int) flags, 0);
+            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETPIOUT, m_handle, (int) flags, 0);
 
             if (p == (ushort *)-1)
             {
@@ -126,7 +125,7 @@ namespace Quest.QP5
             } // if
             else
             {
-                IntPtr t = new IntPtr((void*)p);
+                IntPtr t = new IntPtr(p);
                 piString = Marshal.PtrToStringUni(t);
             } // else
 
@@ -150,8 +149,7 @@ namespace Quest.QP5
         public virtual unsafe string ParseInfoAsString(ParseInfoFlag flags)
         {
             String piString;
-            void* h = (void*)m_handle;
-            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETPIOUT, h, (int)flags, 0);
+            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETPIOUT, m_handle, (int)flags, 0);
 
             if (p == (ushort *)-1)
             {
@@ -159,7 +157,7 @@ namespace Quest.QP5
             } // if
             else
             {
-                IntPtr t = new IntPtr((void*)p);
+                IntPtr t = new IntPtr(p);
                 piString = Marshal.PtrToStringUni(t);
             } // else
 
@@ -174,7 +172,7 @@ namespace Quest.QP5
         public virtual unsafe bool WriteParseInfoIntoHandle(ParseInfoFlag flags, SafeFileHandle file_handle)
         {
             IntPtr handle = file_handle.DangerousGetHandle();
-            return (QP5Module.QP5Proc16(QP5_CK_GETPIOUTFILE, (void*)m_handle, (int)flags, handle.ToInt32()) != 0);
+            return (QP5Module.QP5Proc16(QP5_CK_GETPIOUTFILE, m_handle, (int)flags, handle.ToInt32()) != 0);
         } // WriteParseInfoIntoHandle
         #endregion // IParsable
         #region Formatting Operations
@@ -188,7 +186,7 @@ namespace Quest.QP5
         public unsafe string FormattedText(Formatter formatter)
         {
             String xformString;
-            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, (void*)this.m_handle, formatter.Handle, 0);
+            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, this.m_handle, formatter.Handle, 0);
 
             if (p == (ushort *)-1)
             {
@@ -213,9 +211,8 @@ namespace Quest.QP5
         public unsafe string FormattedText()
         {
             String xformString;
-            QP5S_FORMATTER * f = (QP5S_FORMATTER *)QP5Module.QP5Proc16(QP5_XF_PLAIN, (void*)0, 0, 0);
-            void * h = (void *)this.m_handle;
-            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, h, (int)f, 0);
+            QP5S_FORMATTER * f = (QP5S_FORMATTER *)QP5Module.QP5Proc16(QP5_XF_PLAIN, null, 0, 0);
+            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, m_handle, (int)f, 0);
 
             if (p == (ushort *)-1)
             {
@@ -223,7 +220,7 @@ namespace Quest.QP5
             } // if
             else
             {
-                IntPtr t = new IntPtr((void*)p);
+                IntPtr t = new IntPtr(p);
                 xformString = Marshal.PtrToStringUni(t);
             } // else
 
@@ -238,9 +235,8 @@ namespace Quest.QP5
         public unsafe string FormattedCaseOnlyText()
         {
             String xformString;
-            void * h = (void *)this.m_handle;
-            QP5S_FORMATTER * f = (QP5S_FORMATTER *)QP5Module.QP5Proc16(QP5_XF_CASEONLY, (void*)0, 0, 0);
-            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, h, (int)f, 0);
+            QP5S_FORMATTER * f = (QP5S_FORMATTER *)QP5Module.QP5Proc16(QP5_XF_CASEONLY, null, 0, 0);
+            ushort* p = (ushort*)QP5Module.QP5Proc16(QP5_CK_GETXFORM, m_handle, (int)f, 0);
 
             if (p == (ushort *)-1)
             {
@@ -248,7 +244,7 @@ namespace Quest.QP5
             } // if
             else
             {
-                IntPtr t = new IntPtr((void*)p);
+                IntPtr t = new IntPtr(p);
                 xformString = Marshal.PtrToStringUni(t);
             } // else
 
@@ -267,8 +263,7 @@ namespace Quest.QP5
         public unsafe XmlDocument ChunkXml()
         {
             String s;
-            void * h = (void *)this.m_handle;
-            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_CONTTOXML, h, 0, 0);
+            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_CONTTOXML, m_handle, 0, 0);
 
             if (p == (ushort *)-1)
             {
@@ -276,7 +271,7 @@ namespace Quest.QP5
             } // if
             else
             {
-                IntPtr t = new IntPtr((void*)p);
+                IntPtr t = new IntPtr(p);
                 s = Marshal.PtrToStringUni(t);
             } // else
 
@@ -303,8 +298,7 @@ namespace Quest.QP5
         public unsafe string ChunkXmlAsString()
         {
             String s;
-            void * h = (void *)this.m_handle;
-            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_CONTTOXML, h, 0, 0);
+            ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_CONTTOXML, m_handle, 0, 0);
 
             if (p == (ushort *)-1)
             {
@@ -312,7 +306,7 @@ namespace Quest.QP5
             } // if
             else
             {
-                IntPtr t = new IntPtr((void*)p);
+                IntPtr t = new IntPtr(p);
                 s = Marshal.PtrToStringUni(t);
             } // else
 
@@ -332,7 +326,7 @@ namespace Quest.QP5
          */
         public unsafe bool ComparesWithSql(Chunk chunk, SqlCompareFlag flags)
         {
-            return (QP5Module.QP5Proc16(CK_COMPARESWITHSQL, (void*)m_handle, (int)chunk.m_handle, (int)flags) != 0);
+            return (QP5Module.QP5Proc16(CK_COMPARESWITHSQL, m_handle, (int)chunk.m_handle, (int)flags) != 0);
         } // ComparesWithSql(Chunk)
         /*!
          * @brief Compares the variable portions of a Chunk with another.
@@ -347,10 +341,9 @@ namespace Quest.QP5
          */
         public unsafe bool ComparesWithSql(String text, SqlCompareFlag flags)
         {
-            void * h = (void *)this.m_handle;
             IntPtr t = Marshal.StringToHGlobalUni(text);
             ushort * p = (ushort *)t.ToPointer();
-            int res = QP5Module.QP5Proc16(CK_COMPARESWITHSQLTEXT, h, p, (int)flags);
+            int res = QP5Module.QP5Proc16(CK_COMPARESWITHSQLTEXT, m_handle, p, (int)flags);
             Marshal.FreeHGlobal(t);
             return (res != 0);
         } // ComparesWithSql(string)
@@ -364,8 +357,7 @@ namespace Quest.QP5
             get
             {
                 String text;
-                void * h = (void *)this.m_handle;
-                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETTEXT, h, 0, 0);
+                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETTEXT, m_handle, 0, 0);
 
                 if (p == (ushort *)-1)
                 {
@@ -373,7 +365,7 @@ namespace Quest.QP5
                 } // if
                 else
                 {
-                    IntPtr t = new IntPtr((void*)p);
+                    IntPtr t = new IntPtr(p);
                     text = Marshal.PtrToStringUni(t);
                 } // else
 
@@ -390,8 +382,7 @@ namespace Quest.QP5
             get
             {
                 String text;
-                void * h = (void *)this.m_handle;
-                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_TERMINATORTEXT, h, 0, 0);
+                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_TERMINATORTEXT, m_handle, 0, 0);
 
                 if (p == (ushort *)-1)
                 {
@@ -399,7 +390,7 @@ namespace Quest.QP5
                 } // if
                 else
                 {
-                    IntPtr t = new IntPtr((void*)p);
+                    IntPtr t = new IntPtr(p);
                     text = Marshal.PtrToStringUni(t);
                 } // else
 
@@ -413,7 +404,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETCONTENTTYPE, (void*)m_handle, 0, 0);
+                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETCONTENTTYPE, m_handle, 0, 0);
             } // get
         } // ContentType
         /*!
@@ -423,7 +414,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETCONTENTTYPE, (void*)m_handle, 0, 0);
+                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETCONTENTTYPE, m_handle, 0, 0);
             } // get
         } // ContentType
         /*!
@@ -433,7 +424,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETPCONTENT, (void*)m_handle, 0, 0);
+                return (ChunkTypes)QP5Module.QP5Proc16(QP5_CK_GETPCONTENT, m_handle, 0, 0);
             } // get
         } // ChunkSubtype
         /*!
@@ -444,8 +435,7 @@ namespace Quest.QP5
             get
             {
                 String text;
-                void * h = (void *)this.m_handle;
-                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETCONTENTNAME, h, 0, 0);
+                ushort * p = (ushort *)QP5Module.QP5Proc16(QP5_CK_GETCONTENTNAME, m_handle, 0, 0);
 
                 if (p == (ushort *)-1)
                 {
@@ -453,7 +443,7 @@ namespace Quest.QP5
                 } // if
                 else
                 {
-                    IntPtr t = new IntPtr((void*)p);
+                    IntPtr t = new IntPtr(p);
                     text = Marshal.PtrToStringUni(t);
                 } // else
 
@@ -467,7 +457,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (Language)QP5Module.QP5Proc16(QP5_CK_GETLANGUAGE, (void*)m_handle, 0, 0);
+                return (Language)QP5Module.QP5Proc16(QP5_CK_GETLANGUAGE, m_handle, 0, 0);
             } // get
         } // Language property
         /*!
@@ -477,7 +467,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5Module.QP5Proc16(CK_GETLINE, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CK_GETLINE, m_handle, 0, 0);
             } // get
         } // Line
         /*!
@@ -487,7 +477,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5Module.QP5Proc16(CK_GETCOLUMN, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CK_GETCOLUMN, m_handle, 0, 0);
             } // get
         } // Column
         /*!
@@ -497,7 +487,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5Module.QP5Proc16(CK_GETOFFSET, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CK_GETOFFSET, m_handle, 0, 0);
             } // get
         } // Offset
         /*!
@@ -507,7 +497,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5Module.QP5Proc16(CK_GETSIZE, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CK_GETSIZE, m_handle, 0, 0);
             } // get
         } // Size
         /*!
@@ -518,8 +508,8 @@ namespace Quest.QP5
             get
             {
                 return new MessageList(
-                    QP5Module.QP5Proc16(QP5_CK_GETMESSAGECOUNT, (void*)m_handle, 0, 0), 
-                    QP5Module.QP5Proc16(QP5_GETMYLIST, (void*)m_handle, 0, 0)
+                    QP5Module.QP5Proc16(QP5_CK_GETMESSAGECOUNT, m_handle, 0, 0), 
+                    QP5Module.QP5Proc16(QP5_GETMYLIST, m_handle, 0, 0)
                     ) { m_parentChunk = this };
             } // get
         } // Messages
@@ -530,7 +520,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5Module.QP5Proc16(QP5_CK_GETMESSAGECOUNT, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(QP5_CK_GETMESSAGECOUNT, m_handle, 0, 0);
             } // get
         } // MessageCount
         /*!
@@ -540,7 +530,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (QP5Module.QP5Proc16(QP5_CK_HASERRORMESSAGES, (void*)m_handle, 0, 0) != 0);
+                return (QP5Module.QP5Proc16(QP5_CK_HASERRORMESSAGES, m_handle, 0, 0) != 0);
             } // get
         } // HasErrorMessages
         /*!
@@ -550,7 +540,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (QP5Module.QP5Proc16(IP_CANBEPARSED, (void*)m_handle, 0, 0) != 0);
+                return (QP5Module.QP5Proc16(IP_CANBEPARSED, m_handle, 0, 0) != 0);
             } // get
         } // CanBeParsed
         #endregion // Properties
@@ -563,7 +553,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5Module.QP5Proc16(QP5_CK_GETPIECECOUNT, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(QP5_CK_GETPIECECOUNT, m_handle, 0, 0);
             } // get
         } // PieceCount
         /*!
@@ -589,7 +579,7 @@ namespace Quest.QP5
         {
             QP5S_PIECE * p;
 
-            p = (QP5S_PIECE *)QP5Module.QP5Proc16(CK_SQLMATCHINGPIECES, (void*)m_handle, (int)piece.m_handle, (int)flags);
+            p = (QP5S_PIECE *)QP5Module.QP5Proc16(CK_SQLMATCHINGPIECES, m_handle, (int)piece.m_handle, (int)flags);
 
             // Check for sqlmatchingpieces error
             if (p != null)
@@ -613,7 +603,7 @@ namespace Quest.QP5
         {
             QP5S_PIECE * p;
 
-            p = (QP5S_PIECE *)QP5Module.QP5Proc16(CK_SQLMATCHINGPIECES2, (void*)m_handle, (int)chunk.m_handle, (int)flags);
+            p = (QP5S_PIECE *)QP5Module.QP5Proc16(CK_SQLMATCHINGPIECES2, m_handle, (int)chunk.m_handle, (int)flags);
 
             // Check for sqlmatchingpieces error
             if (p != null)
@@ -632,10 +622,9 @@ namespace Quest.QP5
         public unsafe SqlMatchingPieceList SqlMatchingPieces(String text, SqlSearchFlag flags)
         {
             Int32 p;
-            void * h = (void *)this.m_handle;
             IntPtr t = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(text);
             ushort * regexpPattern = (ushort *)t.ToPointer();
-            p = QP5Module.QP5Proc16(CK_SQLREGEXPMATCH, h, regexpPattern, (int)flags);
+            p = QP5Module.QP5Proc16(CK_SQLREGEXPMATCH, m_handle, regexpPattern, (int)flags);
             Marshal.FreeHGlobal(t);
 
             // Check for sqlmatchingpieces error
@@ -654,10 +643,9 @@ namespace Quest.QP5
         public unsafe SqlMatchingSnippetList SqlMatchingSnippets(String text, SqlSearchFlag flags)
         {
             Int32 u;
-            void * h = (void *)this.m_handle;
             IntPtr t = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(text);
             ushort * regexpPattern = (ushort *)t.ToPointer();
-            u = QP5Module.QP5Proc16(CK_SQLREGEXPMATCHSNIPPET, h, regexpPattern, (int)flags);
+            u = QP5Module.QP5Proc16(CK_SQLREGEXPMATCHSNIPPET, m_handle, regexpPattern, (int)flags);
             Marshal.FreeHGlobal(t);
 
             // Check for sqlmatchingpieces error
@@ -679,7 +667,7 @@ namespace Quest.QP5
         public unsafe PiItem SelectSingleItem(XPathObj XPathObj)
         {
             XPathIter iter = new XPathIter(XPathObj, this);
-            return new PiItem(QP5Module.QP5Proc16(PII_VALUEANY, (void*)iter.Handle, 0, 0), iter);
+            return new PiItem(QP5Module.QP5Proc16(PII_VALUEANY, iter.Handle, 0, 0), iter);
         } // SelectSingleItem
         /*!
          * @brief Selects a single item using a xpath.
@@ -689,7 +677,7 @@ namespace Quest.QP5
         public unsafe PiItem SelectSingleItem(String XPathExpr)
         {
             XPathIter iter = new XPathIter(XPathExpr, this);
-            return new PiItem(QP5Module.QP5Proc16(PII_VALUEANY, (void*)iter.Handle, 0, 0), iter);
+            return new PiItem(QP5Module.QP5Proc16(PII_VALUEANY, iter.Handle, 0, 0), iter);
         } // SelectSingleItem
         /*!
          * @brief Selects a Pi item given an Xpath then returns its stringvalue.
@@ -698,10 +686,9 @@ namespace Quest.QP5
          */
         public unsafe String SelectSingleItemStringValue(String XPathExpr)
         {
-            void * h = (void *)this.m_handle;
             IntPtr t = Marshal.StringToHGlobalUni(XPathExpr);
             ushort * p = (ushort *)t.ToPointer();
-            p = (ushort *)QP5Module.QP5Proc16(PI_XPATHVALUE, h, p, 0);
+            p = (ushort *)QP5Module.QP5Proc16(PI_XPATHVALUE, m_handle, p, 0);
             Marshal.FreeHGlobal(t);
             String desc;
             if (p == (ushort *)-1)
@@ -710,7 +697,7 @@ namespace Quest.QP5
             } // if
             else
             {
-                IntPtr s = new IntPtr((void*)p);
+                IntPtr s = new IntPtr(p);
                 desc = Marshal.PtrToStringUni(s);
             } // else
 
@@ -803,8 +790,7 @@ namespace Quest.QP5
          */
         public unsafe String GenericStringLongLong(int message, int param1, int param2)
         {
-            void * h = (void *)this.m_handle;
-            ushort * p = (ushort *)QP5Module.QP5Proc16(message, h, param1, param2);
+            ushort * p = (ushort *)QP5Module.QP5Proc16(message, m_handle, param1, param2);
             String desc;
             if (p == (ushort *)-1)
             {
@@ -812,7 +798,7 @@ namespace Quest.QP5
             } // if
             else
             {
-                IntPtr t = new IntPtr((void*)p);
+                IntPtr t = new IntPtr(p);
                 desc = Marshal.PtrToStringUni(t);
             } // else
 
@@ -827,7 +813,7 @@ namespace Quest.QP5
          */
         public unsafe int GetOffsetInput2Formatted (int offset)
         {
-			return QP5Module.QP5Proc16(QP5_CK_GETFORMATTEDOFFSET, (void*)this.m_handle, offset, 0);
+			return QP5Module.QP5Proc16(QP5_CK_GETFORMATTEDOFFSET, this.m_handle, offset, 0);
 		} // GetOffsetInput2Formatted
 
         /*!
@@ -837,7 +823,7 @@ namespace Quest.QP5
          */
         public unsafe int GetOffsetFormatted2Input (int offset)
         {
-			return QP5Module.QP5Proc16(QP5_CK_GETINPUTOFFSET, (void*)this.m_handle, offset, 0);
+			return QP5Module.QP5Proc16(QP5_CK_GETINPUTOFFSET, this.m_handle, offset, 0);
 		} // GetOffsetFormatted2Input
 
         #endregion // Utility Operations
@@ -852,7 +838,7 @@ namespace Quest.QP5
                 QP5S_CHUNK * h = this.m_handle;
                 if (h != null)
                 {
-                    QP5Module.QP5Proc16(QP5_CK_CONTFREE, (void*)h, 0, 0);
+                    QP5Module.QP5Proc16(QP5_CK_CONTFREE, h, 0, 0);
                     m_handle = null;
                 }
             }

@@ -41,7 +41,7 @@ namespace Quest.QP5
             QP5S_CHUNKLIST * h = m_handle;
             if (h != null)
             {
-                QP5Module.QP5Proc16(QP5_CL_FREE, (void*)h, 0, 0);
+                QP5Module.QP5Proc16(QP5_CL_FREE, h, 0, 0);
                 m_handle = null;
                 // Tell the Memory manager about memory we just released.
                 GC.RemoveMemoryPressure(m_memory_pressure);
@@ -85,11 +85,11 @@ namespace Quest.QP5
         {
             get
             {
-                return (ParseInfoVersion)QP5Module.QP5Proc16(QP5_CL_GETPIOPTIONS, (void*)m_handle, 0, 0);
+                return (ParseInfoVersion)QP5Module.QP5Proc16(QP5_CL_GETPIOPTIONS, m_handle, 0, 0);
             } // get
             set
             {
-                QP5Module.QP5Proc16(QP5_CL_SETPIOPTIONS, (void*)m_handle, (int)value, 0);
+                QP5Module.QP5Proc16(QP5_CL_SETPIOPTIONS, m_handle, (int)value, 0);
             } // set
         } // ParseInfoVersion (property)
 
@@ -102,7 +102,7 @@ namespace Quest.QP5
          */
         public unsafe ChunkList GetFragmentChunkList (int offset, int size)
         {
-            return new ChunkList ((QP5S_CHUNKLIST *) QP5Module.QP5Proc16 (QP5_CL_RANGE, (void *) m_handle, offset, size));
+            return new ChunkList ((QP5S_CHUNKLIST *) QP5Module.QP5Proc16 (QP5_CL_RANGE, m_handle, offset, size));
         }
 
         /*!
@@ -117,7 +117,7 @@ namespace Quest.QP5
          */
         public unsafe bool SetParseInfoVersion(ParseInfoVersion version)
         {
-            return QP5Module.QP5Proc16(QP5_CL_SETPIOPTIONS, (void*)m_handle, (int)version, 0) != 0;
+            return QP5Module.QP5Proc16(QP5_CL_SETPIOPTIONS, m_handle, (int)version, 0) != 0;
         } // SetParseInfoVersion
         /*!
          * The tag name of the Formatter used to create this ChunkList (typically SimpleFormatter).
@@ -136,7 +136,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (Language)QP5Module.QP5Proc16(CL_GETLANGUAGE, (void*)m_handle, 0, 0);
+                return (Language)QP5Module.QP5Proc16(CL_GETLANGUAGE, m_handle, 0, 0);
             } // get
         } // Language
         /*!
@@ -146,7 +146,7 @@ namespace Quest.QP5
         {
             get
             {
-                return QP5Module.QP5Proc16(CL_GETCOUNT, (void*)m_handle, 0, 0);
+                return QP5Module.QP5Proc16(CL_GETCOUNT, m_handle, 0, 0);
             } // get
         }// Count
         #endregion // Properties
@@ -158,14 +158,14 @@ namespace Quest.QP5
          */
         public unsafe void StartCanceling()
         {
-            QP5Module.QP5Proc16(QP5_CL_STARTCANCELING, (void*)m_handle, 0, 0);
+            QP5Module.QP5Proc16(QP5_CL_STARTCANCELING, m_handle, 0, 0);
         } // StartCanceling
         /*!
          * Restores ability for subsequent methods on this list to complete.
          */
         public unsafe void StopCanceling()
         {
-            QP5Module.QP5Proc16(QP5_CL_STOPCANCELING, (void*)m_handle, 0, 0);
+            QP5Module.QP5Proc16(QP5_CL_STOPCANCELING, m_handle, 0, 0);
         } // StopCanceling
 
         #endregion // Cancellation
@@ -178,7 +178,7 @@ namespace Quest.QP5
         {
             get
             {
-                return (0 == (int) (void*) m_handle );
+                return m_handle == null;
             } // get
         } // Disposed
         #endregion // Disposal
@@ -260,7 +260,7 @@ namespace Quest.QP5
                 if (m_currentChunk == null)
                 {
                     // Get first chunk
-                    h = (QP5S_CHUNK *)QP5Module.QP5Proc16(QP5_LF_FIRSTCHUNK, (void*)m_chunkListHandle, 0, 0);
+                    h = (QP5S_CHUNK *)QP5Module.QP5Proc16(QP5_LF_FIRSTCHUNK, m_chunkListHandle, 0, 0);
                     // If empty chunk list
                     if (h == null)
                     {
@@ -280,7 +280,7 @@ namespace Quest.QP5
                 Chunk chunk = new Chunk(h, m_parentChunkList);
                 m_currentChunk = chunk;
                 // Get next chunk
-                m_nextChunkHandle = (QP5S_CHUNK *)QP5Module.QP5Proc16(CK_NEXTCHUNK, (void*)chunk.Handle, 0, 0);
+                m_nextChunkHandle = (QP5S_CHUNK *)QP5Module.QP5Proc16(CK_NEXTCHUNK, chunk.Handle, 0, 0);
                 return true;
 
             } // MoveNext
@@ -333,7 +333,7 @@ namespace Quest.QP5
 				QP5S_CHUNKLIST * h = this.m_handle;
 				if ( h != null )
 				{
-					QP5Module.QP5Proc16(QP5_CL_FREE, (void*)h, 0, 0);
+					QP5Module.QP5Proc16(QP5_CL_FREE, h, 0, 0);
 					m_handle = null;
 					// Tell the Memory manager about memory we just released.
 					GC.RemoveMemoryPressure(m_memory_pressure);

@@ -39,7 +39,7 @@ namespace Quest.QP5
                 {
                     return "";
                 } // if
-                return Marshal.PtrToStringUni(new IntPtr((void*)p));
+                return Marshal.PtrToStringUni(new IntPtr(p));
             } // get
         } // Text
         /*!

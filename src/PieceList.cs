@@ -40,7 +40,7 @@ namespace Quest.QP5
          */
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
-            return (IEnumerator)this.GetEnumeratorBase(); // Just call overriden function
+            return this.GetEnumeratorBase(); // Just call overriden function
         } // GetEnumerable
         /*!
          * Returns the enumerator.
@@ -104,9 +104,9 @@ namespace Quest.QP5
 			QP5S_PIECE*  piece_handle;
 
             if (m_currentPiece == null)
-                piece_handle = (QP5S_PIECE*)QP5Module.QP5Proc16(QP5_CK_GETFIRSTPIECE, (void*)m_parentChunk.Handle, 0, 0);
+                piece_handle = (QP5S_PIECE*)QP5Module.QP5Proc16(QP5_CK_GETFIRSTPIECE, m_parentChunk.Handle, 0, 0);
             else
-                piece_handle = (QP5S_PIECE*)QP5Module.QP5Proc16(QP5_CK_GETNEXTPIECE, (void*)m_currentPiece.m_handle, 0, 0);
+                piece_handle = (QP5S_PIECE*)QP5Module.QP5Proc16(QP5_CK_GETNEXTPIECE, m_currentPiece.m_handle, 0, 0);
 
             if (piece_handle != null)
             {

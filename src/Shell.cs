@@ -12,39 +12,39 @@ namespace Quest.QP5
 {
 	public class Shell: IDisposable
 	{
-		unsafe public Quest.QP5.Language Language
+		unsafe public Language Language
 		{
 			get
 			{
-				return (QP5.Language)QP5Module.QP5Proc16(5139, unchecked((int)this.m_handle), 0, 0);
+				return (Language)QP5Module.QP5Proc16(5139, this.m_handle, 0, 0);
 			}
 		}
-		unsafe public void SetProductExtensions(Quest.QP5.ProductExtensions flags)
+		unsafe public void SetProductExtensions(ProductExtensions flags)
 		{
-			QP5Module.QP5Proc16(5030, 0, unchecked((int)flags), 0);
+			QP5Module.QP5Proc16(5030, 0, (int)flags, 0);
 		}
-		unsafe public Quest.QP5.ParseInfoVersion HighestShellParseInfoVersion
+		unsafe public ParseInfoVersion HighestShellParseInfoVersion
 		{
 			get
 			{
-				return (QP5.ParseInfoVersion)QP5Module.QP5Proc16(5177, unchecked((int)this.m_handle), 0, 0);
+				return (ParseInfoVersion)QP5Module.QP5Proc16(5177, this.m_handle, 0, 0);
 			}
 		}
-		unsafe public static Quest.QP5.ParseInfoVersion HighestParseInfoVersion
+		unsafe public static ParseInfoVersion HighestParseInfoVersion
 		{
 			get
 			{
-				return (QP5.ParseInfoVersion)QP5Module.QP5Proc16(5122, 0, 0, 0);
+				return (ParseInfoVersion)QP5Module.QP5Proc16(5122, 0, 0, 0);
 			}
 		}
 		[return: MarshalAs(UnmanagedType.U1)]
-		unsafe public bool SetParseInfoVersion(Quest.QP5.ParseInfoVersion version)
+		unsafe public bool SetParseInfoVersion(ParseInfoVersion version)
 		{
-			return QP5Module.QP5Proc16(5121, unchecked((int)this.m_handle), unchecked((int)version), 0) != 0;
+			return QP5Module.QP5Proc16(5121, this.m_handle, (int)version, 0) != 0;
 		}
-		unsafe public static Quest.QP5.Formatter GetBuiltinFormatter()
+		unsafe public static Formatter GetBuiltinFormatter()
 		{
-			return new QP5.Formatter(QP5Module.QP5Proc16(5051, 0, 0, 0));
+			return new Formatter(QP5Module.QP5Proc16(5051, 0, 0, 0));
 		}
 		unsafe public static void LoadFormatOptionsFile(string filename)
 		{
@@ -57,7 +57,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = QP5Module.QP5Proc16(5107, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5107, this.m_handle, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -65,16 +65,15 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
 			}
 			set
 			{
-				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				QP5Module.QP5Proc16(5104, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5104, this.m_handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -83,12 +82,12 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return QP5Module.QP5Proc16(5137, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5137, this.m_handle, 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				QP5Module.QP5Proc16(5134, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5134, this.m_handle, value ? 1 : 0, 0);
 			}
 		}
 		unsafe public bool KeepAllWhitespaceInChunkText
@@ -96,12 +95,12 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return QP5Module.QP5Proc16(5185, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5185, this.m_handle, 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				QP5Module.QP5Proc16(5184, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5184, this.m_handle, value ? 1 : 0, 0);
 			}
 		}
 		unsafe public bool MySqlAnsiQuotes
@@ -109,29 +108,29 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return QP5Module.QP5Proc16(5157, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5157, this.m_handle, 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				QP5Module.QP5Proc16(5154, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5154, this.m_handle, value ? 1 : 0, 0);
 			}
 		}
 		unsafe public static void IndentXml([MarshalAs(UnmanagedType.U1)] bool on_off)
 		{
-			QP5Module.QP5Proc16(5056, 0, (!on_off) ? 0 : 1, 0);
+			QP5Module.QP5Proc16(5056, 0, on_off ? 1 : 0, 0);
 		}
 		unsafe public bool DecimalPointIsComma
 		{
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return QP5Module.QP5Proc16(5108, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5108, this.m_handle, 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				QP5Module.QP5Proc16(5105, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5105, this.m_handle, value ? 1 : 0, 0);
 			}
 		}
 		unsafe public bool BatchChunkTypeIsBatch
@@ -139,12 +138,12 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return QP5Module.QP5Proc16(5136, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5136, this.m_handle, 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				QP5Module.QP5Proc16(5133, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5133, this.m_handle, value ? 1 : 0, 0);
 			}
 		}
 		unsafe public bool BatchChunkTypeIsTopItem
@@ -152,19 +151,19 @@ namespace Quest.QP5
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return QP5Module.QP5Proc16(5103, unchecked((int)this.m_handle), 0, 0) != 0;
+				return QP5Module.QP5Proc16(5103, this.m_handle, 0, 0) != 0;
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
 			{
-				QP5Module.QP5Proc16(5102, unchecked((int)this.m_handle), (!value) ? 0 : 1, 0);
+				QP5Module.QP5Proc16(5102, this.m_handle, value ? 1 : 0, 0);
 			}
 		}
 		unsafe public string StringDelimiter
 		{
 			get
 			{
-				int num = QP5Module.QP5Proc16(5109, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5109, this.m_handle, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -172,16 +171,15 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
 			}
 			set
 			{
-				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				QP5Module.QP5Proc16(5106, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5106, this.m_handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -189,7 +187,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = QP5Module.QP5Proc16(5111, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5111, this.m_handle, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -197,16 +195,15 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
 			}
 			set
 			{
-				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				QP5Module.QP5Proc16(5110, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5110, this.m_handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -214,7 +211,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = QP5Module.QP5Proc16(5148, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5148, this.m_handle, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -222,16 +219,15 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
 			}
 			set
 			{
-				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				QP5Module.QP5Proc16(5158, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5158, this.m_handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -239,7 +235,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = QP5Module.QP5Proc16(5149, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5149, this.m_handle, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -247,16 +243,15 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
 			}
 			set
 			{
-				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				QP5Module.QP5Proc16(5159, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5159, this.m_handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
@@ -264,7 +259,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = QP5Module.QP5Proc16(5169, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5169, this.m_handle, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -272,24 +267,23 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
 			}
 			set
 			{
-				int handle = unchecked((int)this.m_handle);
 				IntPtr intPtr = Marshal.StringToHGlobalUni(value);
-				QP5Module.QP5Proc16(5168, handle, intPtr.ToPointer(), 0);
+				QP5Module.QP5Proc16(5168, this.m_handle, intPtr.ToPointer(), 0);
 				Marshal.FreeHGlobal(intPtr);
 			}
 		}
-		unsafe public Dictionary<Quest.QP5.ChunkTypes, string> SupportedChunkTypes
+		unsafe public Dictionary<ChunkTypes, string> SupportedChunkTypes
 		{
 			get
 			{
-				int* ids = (int*)QP5Module.QP5Proc16(5165, unchecked((int)this.m_handle), 0, 0);
+				int* ids = (int*)QP5Module.QP5Proc16(5165, this.m_handle, 0, 0);
 				int count = 0;
 				if (*ids != 0)
 				{
@@ -299,7 +293,7 @@ namespace Quest.QP5
 					}
 					while (ids[count] != 0);
 				}
-				int num = QP5Module.QP5Proc16(5166, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5166, this.m_handle, 0, 0);
 				string text;
 				if (num == -1)
 				{
@@ -307,21 +301,21 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					text = Marshal.PtrToStringUni(ptr);
 				}
-				string[] names = text.Split(Convert.ToChar(10));
+				string[] names = text.Split('\n');
 				if (names.Length != count)
 				{
 					throw new ArgumentOutOfRangeException("Chunktype ID and name lists have different length");
 				}
-				Dictionary<Quest.QP5.ChunkTypes, string> dictionary = new Dictionary<Quest.QP5.ChunkTypes, string>(count);
+				Dictionary<ChunkTypes, string> dictionary = new Dictionary<ChunkTypes, string>(count);
 				int index = 0;
 				if (0 < count)
 				{
 					do
 					{
-						dictionary.Add((QP5.ChunkTypes)ids[index], names[index]);
+						dictionary.Add((ChunkTypes)ids[index], names[index]);
 						index++;
 					}
 					while (index < count);
@@ -329,11 +323,11 @@ namespace Quest.QP5
 				return dictionary;
 			}
 		}
-		unsafe public Dictionary<Quest.QP5.ChunkTypes, string> SupportedFriendlyChunkTypes
+		unsafe public Dictionary<ChunkTypes, string> SupportedFriendlyChunkTypes
 		{
 			get
 			{
-				int* ids = (int*)QP5Module.QP5Proc16(5165, unchecked((int)this.m_handle), 0, 0);
+				int* ids = (int*)QP5Module.QP5Proc16(5165, this.m_handle, 0, 0);
 				int count = 0;
 				if (*ids != 0)
 				{
@@ -343,7 +337,7 @@ namespace Quest.QP5
 					}
 					while (ids[count] != 0);
 				}
-				int num = QP5Module.QP5Proc16(5167, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5167, this.m_handle, 0, 0);
 				string text;
 				if (num == -1)
 				{
@@ -351,21 +345,21 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					text = Marshal.PtrToStringUni(ptr);
 				}
-				string[] names = text.Split(Convert.ToChar(10));
+				string[] names = text.Split('\n');
 				if (names.Length != count)
 				{
 					throw new ArgumentOutOfRangeException("Chunktype ID and name lists have different length");
 				}
-				Dictionary<Quest.QP5.ChunkTypes, string> dictionary = new Dictionary<Quest.QP5.ChunkTypes, string>(count);
+				Dictionary<ChunkTypes, string> dictionary = new Dictionary<ChunkTypes, string>(count);
 				int index = 0;
 				if (0 < count)
 				{
 					do
 					{
-						dictionary.Add((QP5.ChunkTypes)ids[index], names[index]);
+						dictionary.Add((ChunkTypes)ids[index], names[index]);
 						index++;
 					}
 					while (index < count);
@@ -373,109 +367,109 @@ namespace Quest.QP5
 				return dictionary;
 			}
 		}
-		unsafe public Quest.QP5.ChunkList Chunks(FileInfo file)
+		unsafe public ChunkList Chunks(FileInfo file)
 		{
 			string fullName = file.FullName;
 			IntPtr intPtr = Marshal.StringToHGlobalUni(fullName);
-			int num = QP5Module.QP5Proc16(5119, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5119, this.m_handle, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
-			Quest.QP5.ChunkList result;
+			ChunkList result;
 			if (num == 0)
 			{
 				result = null;
 			}
 			else
 			{
-				GC.AddMemoryPressure((long)QP5.ChunkList.m_memory_pressure);
-				result = new QP5.ChunkList(num);
+				GC.AddMemoryPressure(ChunkList.m_memory_pressure);
+				result = new ChunkList(num);
 			}
 			return result;
 		}
-		unsafe public Quest.QP5.ChunkList Chunks(string text, Quest.QP5.ParseInfoVersion piVersion, Quest.QP5.ParseInfoFlag piFlags)
+		unsafe public ChunkList Chunks(string text, ParseInfoVersion piVersion, ParseInfoFlag piFlags)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = QP5Module.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5117, this.m_handle, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
-			Quest.QP5.ChunkList result;
+			ChunkList result;
 			if (num == 0)
 			{
 				result = null;
 			}
 			else
 			{
-				GC.AddMemoryPressure((long)QP5.ChunkList.m_memory_pressure);
-				QP5Module.QP5Proc16(5221, num, unchecked((int)piVersion), 0);
-				QP5Module.QP5Proc16(5262, num, unchecked((int)piFlags), 0);
-				result = new QP5.ChunkList(num);
+				GC.AddMemoryPressure(ChunkList.m_memory_pressure);
+				QP5Module.QP5Proc16(5221, num, (int)piVersion, 0);
+				QP5Module.QP5Proc16(5262, num, (int)piFlags, 0);
+				result = new ChunkList(num);
 			}
 			return result;
 		}
-		unsafe public Quest.QP5.ChunkList Chunks(string text, Quest.QP5.ParseInfoVersion piVersion)
+		unsafe public ChunkList Chunks(string text, ParseInfoVersion piVersion)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = QP5Module.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5117, this.m_handle, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
-			Quest.QP5.ChunkList result;
+			ChunkList result;
 			if (num == 0)
 			{
 				result = null;
 			}
 			else
 			{
-				GC.AddMemoryPressure((long)QP5.ChunkList.m_memory_pressure);
-				QP5Module.QP5Proc16(5221, num, unchecked((int)piVersion), 0);
-				result = new QP5.ChunkList(num);
+				GC.AddMemoryPressure(ChunkList.m_memory_pressure);
+				QP5Module.QP5Proc16(5221, num, (int)piVersion, 0);
+				result = new ChunkList(num);
 			}
 			return result;
 		}
-		unsafe public Quest.QP5.ChunkList Chunks(string text)
+		unsafe public ChunkList Chunks(string text)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(text);
-			int num = QP5Module.QP5Proc16(5117, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5117, this.m_handle, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
-			Quest.QP5.ChunkList result;
+			ChunkList result;
 			if (num == 0)
 			{
 				result = null;
 			}
 			else
 			{
-				GC.AddMemoryPressure((long)QP5.ChunkList.m_memory_pressure);
-				result = new QP5.ChunkList(num);
+				GC.AddMemoryPressure(ChunkList.m_memory_pressure);
+				result = new ChunkList(num);
 			}
 			return result;
 		}
 		unsafe public static void Init(int license_code)
 		{
 			QP5Module.QP5Proc16(5001, 0, license_code, 0);
-			if (!QP5.Shell.m_have_memory_pressure)
+			if (!m_have_memory_pressure)
 			{
-				QP5.Shell.m_have_memory_pressure = true;
-				GC.AddMemoryPressure((long)QP5.Shell.m_qp5_memory_pressure);
+				m_have_memory_pressure = true;
+				GC.AddMemoryPressure(m_qp5_memory_pressure);
 			}
 		}
 		unsafe public static void Init()
 		{
 			QP5Module.QP5Proc16(5001, 0, 0, 0);
-			if (!QP5.Shell.m_have_memory_pressure)
+			if (!m_have_memory_pressure)
 			{
-				QP5.Shell.m_have_memory_pressure = true;
-				GC.AddMemoryPressure((long)QP5.Shell.m_qp5_memory_pressure);
+				m_have_memory_pressure = true;
+				GC.AddMemoryPressure(m_qp5_memory_pressure);
 			}
 		}
 		unsafe public static void Cleanup()
 		{
 			QP5Module.QP5Proc16(5099, 0, 0, 0);
-			if (QP5.Shell.m_have_memory_pressure)
+			if (m_have_memory_pressure)
 			{
-				QP5.Shell.m_have_memory_pressure = false;
-				GC.RemoveMemoryPressure((long)QP5.Shell.m_qp5_memory_pressure);
+				m_have_memory_pressure = false;
+				GC.RemoveMemoryPressure(m_qp5_memory_pressure);
 			}
 		}
 		unsafe public static void RuntimeCheck(string logfile_path, [MarshalAs(UnmanagedType.U1)] bool on_off)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(logfile_path);
-			QP5Module.QP5Proc16(5021, 0, intPtr.ToPointer(), (!on_off) ? 0 : 1);
+			QP5Module.QP5Proc16(5021, 0, intPtr.ToPointer(), on_off ? 1 : 0);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		unsafe public static string RuntimeProbe()
@@ -488,19 +482,19 @@ namespace Quest.QP5
 			}
 			else
 			{
-				IntPtr ptr = new IntPtr((void*)num);
+				IntPtr ptr = new IntPtr(num);
 				result = Marshal.PtrToStringUni(ptr);
 			}
 			return result;
 		}
-		unsafe public void SetLanguageExtensions(Quest.QP5.LanguageExtensions flags)
+		unsafe public void SetLanguageExtensions(LanguageExtensions flags)
 		{
-			QP5Module.QP5Proc16(5138, unchecked((int)this.m_handle), unchecked((int)flags), 0);
+			QP5Module.QP5Proc16(5138, this.m_handle, (int)flags, 0);
 		}
 		unsafe public static void Trace(string logfile_path, [MarshalAs(UnmanagedType.U1)] bool on_off)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(logfile_path);
-			QP5Module.QP5Proc16(5008, 0, intPtr.ToPointer(), (!on_off) ? 0 : 1);
+			QP5Module.QP5Proc16(5008, 0, intPtr.ToPointer(), on_off ? 1 : 0);
 			Marshal.FreeHGlobal(intPtr);
 		}
 		public static void TruncateTracefile()
@@ -531,7 +525,7 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
@@ -549,7 +543,7 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
@@ -579,7 +573,7 @@ namespace Quest.QP5
 			}
 			else
 			{
-				IntPtr ptr = new IntPtr((void*)num);
+				IntPtr ptr = new IntPtr(num);
 				result = Marshal.PtrToStringUni(ptr);
 			}
 			return result;
@@ -594,21 +588,21 @@ namespace Quest.QP5
 			}
 			else
 			{
-				IntPtr ptr = new IntPtr((void*)num);
+				IntPtr ptr = new IntPtr(num);
 				result = Marshal.PtrToStringUni(ptr);
 			}
 			return result;
 		}
-		unsafe public static Quest.QP5.Language GetLanguageIdByString(string s)
+		unsafe public static Language GetLanguageIdByString(string s)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(s);
 			int num = QP5Module.QP5Proc16(5023, 0, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
-			return (QP5.Language)num;
+			return (Language)num;
 		}
-		unsafe public static string GetLanguageStringById(Quest.QP5.Language id)
+		unsafe public static string GetLanguageStringById(Language id)
 		{
-			int num = QP5Module.QP5Proc16(5024, 0, unchecked((int)id), 0);
+			int num = QP5Module.QP5Proc16(5024, 0, (int)id, 0);
 			string result;
 			if (num == -1)
 			{
@@ -616,7 +610,7 @@ namespace Quest.QP5
 			}
 			else
 			{
-				IntPtr ptr = new IntPtr((void*)num);
+				IntPtr ptr = new IntPtr(num);
 				result = Marshal.PtrToStringUni(ptr);
 			}
 			return result;
@@ -624,7 +618,7 @@ namespace Quest.QP5
 		unsafe public string BuildSqlFromXml(string xml_snippet)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(xml_snippet);
-			int num = QP5Module.QP5Proc16(5124, unchecked((int)this.m_handle), intPtr.ToPointer(), 0);
+			int num = QP5Module.QP5Proc16(5124, this.m_handle, intPtr.ToPointer(), 0);
 			Marshal.FreeHGlobal(intPtr);
 			string result;
 			if (num == -1)
@@ -633,15 +627,15 @@ namespace Quest.QP5
 			}
 			else
 			{
-				IntPtr ptr = new IntPtr((void*)num);
+				IntPtr ptr = new IntPtr(num);
 				result = Marshal.PtrToStringUni(ptr);
 			}
 			return result;
 		}
-		unsafe public string TagSql(string SQL_text, Quest.QP5.SqlTaggingStyle setting)
+		unsafe public string TagSql(string SQL_text, SqlTaggingStyle setting)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(SQL_text);
-			int num = QP5Module.QP5Proc16(5524, unchecked((int)this.m_handle), intPtr.ToPointer(), unchecked((int)setting));
+			int num = QP5Module.QP5Proc16(5524, this.m_handle, intPtr.ToPointer(), (int)setting);
 			Marshal.FreeHGlobal(intPtr);
 			string result;
 			if (num == -1)
@@ -650,31 +644,31 @@ namespace Quest.QP5
 			}
 			else
 			{
-				IntPtr ptr = new IntPtr((void*)num);
+				IntPtr ptr = new IntPtr(num);
 				result = Marshal.PtrToStringUni(ptr);
 			}
 			return result;
 		}
-		public QP5.XPathObj CreateEmptyXPathObject()
+		public XPathObj CreateEmptyXPathObject()
 		{
-			return new QP5.XPathObj();
+			return new XPathObj();
 		}
-		unsafe public static Quest.QP5.Formatter FormatterExperimental(int message, string param1, int param2)
+		unsafe public static Formatter FormatterExperimental(int message, string param1, int param2)
 		{
 			IntPtr intPtr = Marshal.StringToHGlobalUni(param1);
 			int num = QP5Module.QP5Proc16(message, 0, intPtr.ToPointer(), param2);
 			Marshal.FreeHGlobal(intPtr);
-			return new QP5.Formatter(num);
+			return new Formatter(num);
 		}
 		unsafe public static void Experimental(int message, int param1, int param2)
 		{
 			QP5Module.QP5Proc16(message, 0, param1, param2);
 		}
-		unsafe public static void SetSystemMessageCallback(QP5.SystemMessageCallbackDelegate callback)
+		unsafe public static void SetSystemMessageCallback(SystemMessageCallbackDelegate callback)
 		{
 			IntPtr functionPointerForDelegate = Marshal.GetFunctionPointerForDelegate(callback);
 			QP5Module.QP5Proc16(5046, 0, functionPointerForDelegate.ToPointer(), 3);
-			QP5.Shell.m_systemMessageCallback = callback;
+			m_systemMessageCallback = callback;
 		}
 		unsafe public static void ResetSystemMessageCallback()
 		{
@@ -691,9 +685,9 @@ namespace Quest.QP5
 			Marshal.FreeHGlobal(intPtr);
 			return result;
 		}
-		unsafe public string GetParseInfoFlagsAsString(Quest.QP5.ParseInfoFlag flags)
+		unsafe public string GetParseInfoFlagsAsString(ParseInfoFlag flags)
 		{
-			int num = QP5Module.QP5Proc16(5350, unchecked((int)this.m_handle), unchecked((int)flags), 0);
+			int num = QP5Module.QP5Proc16(5350, this.m_handle, (int)flags, 0);
 			string result;
 			if (num == -1)
 			{
@@ -701,14 +695,14 @@ namespace Quest.QP5
 			}
 			else
 			{
-				IntPtr ptr = new IntPtr((void*)num);
+				IntPtr ptr = new IntPtr(num);
 				result = Marshal.PtrToStringUni(ptr);
 			}
 			return result;
 		}
-		unsafe public string GetKeywordList(Quest.QP5.KeywordListStyle style)
+		unsafe public string GetKeywordList(KeywordListStyle style)
 		{
-			int num = QP5Module.QP5Proc16(5164, unchecked((int)this.m_handle), unchecked((int)style), 0);
+			int num = QP5Module.QP5Proc16(5164, this.m_handle, (int)style, 0);
 			string result;
 			if (num == -1)
 			{
@@ -716,7 +710,7 @@ namespace Quest.QP5
 			}
 			else
 			{
-				IntPtr ptr = new IntPtr((void*)num);
+				IntPtr ptr = new IntPtr(num);
 				result = Marshal.PtrToStringUni(ptr);
 			}
 			return result;
@@ -726,7 +720,7 @@ namespace Quest.QP5
 			QP5S_SHELL* ptr = this.m_handle;
 			if (ptr != null)
 			{
-				QP5Module.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
+				QP5Module.QP5Proc16(5101, ptr, 0, 0);
 				this.m_handle = null;
 			}
 		}
@@ -738,7 +732,7 @@ namespace Quest.QP5
 				QP5S_SHELL* ptr = this.m_handle;
 				if (ptr != null)
 				{
-					QP5Module.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
+					QP5Module.QP5Proc16(5101, ptr, 0, 0);
 					this.m_handle = null;
 				}
 			}
@@ -752,7 +746,7 @@ namespace Quest.QP5
 			QP5S_SHELL* ptr = this.m_handle;
 			if (ptr != null)
 			{
-				QP5Module.QP5Proc16(5101, unchecked((int)ptr), 0, 0);
+				QP5Module.QP5Proc16(5101, ptr, 0, 0);
 				this.m_handle = null;
 			}
 		}
@@ -772,21 +766,21 @@ namespace Quest.QP5
 				return this.m_handle;
 			}
 		}
-		unsafe public Shell(Quest.QP5.Language language)
+		unsafe public Shell(Language language)
 		{
-			if (!QP5.Shell.m_have_memory_pressure)
+			if (!m_have_memory_pressure)
 			{
-				QP5.Shell.m_have_memory_pressure = true;
-				GC.AddMemoryPressure((long)QP5.Shell.m_qp5_memory_pressure);
+				m_have_memory_pressure = true;
+				GC.AddMemoryPressure(m_qp5_memory_pressure);
 			}
-			this.m_handle = (QP5S_SHELL*)QP5Module.QP5Proc16(5005, 0, unchecked((int)language), 0);
+			this.m_handle = (QP5S_SHELL*)QP5Module.QP5Proc16(5005, 0, (int)language, 0);
 		}
 		private unsafe QP5S_SHELL* m_handle;
 		private static bool m_have_memory_pressure = false;
 		private static int m_qp5_memory_pressure = 104857600;
-		private static QP5.SystemMessageCallbackDelegate m_systemMessageCallback = null;
+		private static SystemMessageCallbackDelegate m_systemMessageCallback = null;
     }
-	public class SqlMatchingPieceList : IEnumerable<Quest.QP5.Piece>, IEnumerator<Quest.QP5.Piece>
+	public class SqlMatchingPieceList : IEnumerable<Piece>, IEnumerator<Piece>
 	{
 		IEnumerator IEnumerable.GetEnumerator()
 		{
@@ -796,7 +790,7 @@ namespace Quest.QP5
 		{
 			return this.GetEnumerator();
 		}
-		public virtual IEnumerator<Quest.QP5.Piece> GetEnumerator()
+		public virtual IEnumerator<Piece> GetEnumerator()
 		{
 			return new SqlMatchingPieceList(this.m_firstPiece);
 		}
@@ -807,7 +801,7 @@ namespace Quest.QP5
 				return this.Current;
 			}
 		}
-		public virtual QP5.Piece Current
+		public virtual Piece Current
 		{
 			get
 			{
@@ -821,7 +815,7 @@ namespace Quest.QP5
 		[return: MarshalAs(UnmanagedType.U1)]
 		unsafe public virtual bool MoveNext()
 		{
-			QP5.Piece currentPiece = this.m_currentPiece;
+			Piece currentPiece = this.m_currentPiece;
 			bool result;
 			if (currentPiece == null)
 			{
@@ -831,10 +825,10 @@ namespace Quest.QP5
 			else
 			{
 				QP5S_PIECE* handle = currentPiece.m_handle;
-				int num = QP5Module.QP5Proc16(5379, unchecked((int)handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5379, (int)handle, 0, 0);
 				if (num != 0)
 				{
-					this.m_currentPiece = new QP5.Piece(num, this.m_parentChunk);
+					this.m_currentPiece = new Piece(num, this.m_parentChunk);
 					result = true;
 				}
 				else
@@ -864,15 +858,15 @@ namespace Quest.QP5
 			this.Dispose(true);
 			GC.SuppressFinalize(this);
 		}
-		internal SqlMatchingPieceList(Quest.QP5.Piece first_piece)
+		internal SqlMatchingPieceList(Piece first_piece)
 		{
 			this.m_firstPiece = first_piece;
 			this.m_parentChunk = first_piece.m_parentChunk;
 			this.m_currentPiece = null;
 		}
-		private Quest.QP5.Chunk m_parentChunk;
-		private Quest.QP5.Piece m_firstPiece;
-		private Quest.QP5.Piece m_currentPiece;
+		private Chunk m_parentChunk;
+		private Piece m_firstPiece;
+		private Piece m_currentPiece;
 	}
 	public class Snippet
 	{
@@ -880,7 +874,7 @@ namespace Quest.QP5
 		{
 			get
 			{
-				int num = QP5Module.QP5Proc16(5795, unchecked((int)this.m_handle), 0, 0);
+				int num = QP5Module.QP5Proc16(5795, this.m_handle, 0, 0);
 				string result;
 				if (num == -1)
 				{
@@ -888,7 +882,7 @@ namespace Quest.QP5
 				}
 				else
 				{
-					IntPtr ptr = new IntPtr((void*)num);
+					IntPtr ptr = new IntPtr(num);
 					result = Marshal.PtrToStringUni(ptr);
 				}
 				return result;
@@ -898,28 +892,28 @@ namespace Quest.QP5
 		{
 			get
 			{
-				return QP5Module.QP5Proc16(5791, unchecked((int)this.m_handle), 0, 0);
+				return QP5Module.QP5Proc16(5791, this.m_handle, 0, 0);
 			}
 		}
 		unsafe public int Column
 		{
 			get
 			{
-				return QP5Module.QP5Proc16(5792, unchecked((int)this.m_handle), 0, 0);
+				return QP5Module.QP5Proc16(5792, this.m_handle, 0, 0);
 			}
 		}
 		unsafe public int Offset
 		{
 			get
 			{
-				return QP5Module.QP5Proc16(5793, unchecked((int)this.m_handle), 0, 0);
+				return QP5Module.QP5Proc16(5793, this.m_handle, 0, 0);
 			}
 		}
 		unsafe public int Size
 		{
 			get
 			{
-				return QP5Module.QP5Proc16(5794, unchecked((int)this.m_handle), 0, 0);
+				return QP5Module.QP5Proc16(5794, this.m_handle, 0, 0);
 			}
 		}
 		unsafe public QP5S_SNIPPET* Handle

@@ -67,7 +67,7 @@ namespace Quest.QP5
             // This isn't the first time in this iterator that MoveNext() has been called.
             const int QP5_SN_GETNEXTSNIPPET = 5797;
 
-            int next_handle = QP5Module.QP5Proc16(QP5_SN_GETNEXTSNIPPET, (void*)currentSnippet.Handle, 0, 0);
+            int next_handle = QP5Module.QP5Proc16(QP5_SN_GETNEXTSNIPPET, currentSnippet.Handle, 0, 0);
             if (next_handle != 0)
             {
                 m_currentSnippet = new Snippet(next_handle);

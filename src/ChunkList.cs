@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.Win32.SafeHandles;
 using System.Runtime.ExceptionServices;
-using Quest.QP5;
 
 namespace Quest.QP5
 {

@@ -1,7 +1,3 @@
-using System.Xml.Serialization;
-using System.Xml.Schema;
-using Quest.QP5;
-
 namespace Quest.QP5
 {
     public enum ParseInfoIDs

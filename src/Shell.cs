@@ -1,13 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Diagnostics;
 using System.Collections.Generic;
 using System.Collections;
 using System.IO;
-using System.Security.Permissions;
-using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
-using System.Runtime.Versioning;
 namespace Quest.QP5
 {
 	public class Shell: IDisposable

@@ -1,8 +1,6 @@
 namespace Quest.QP5
 {
     using System;
-    using System.Collections.Generic;
-    using System.Linq;
     using System.Runtime.InteropServices;
     using System.Runtime.ExceptionServices;
 
